@@ -461,7 +461,7 @@ namespace Obrotro.MetaInstaller
                 using (RichTextBox rtb = new RichTextBox())
                 {
                     rtb.Rtf = helpText;
-                    Console.WriteLine(string.Format(
+                    System.Console.WriteLine(string.Format(
                         CultureInfo.InvariantCulture, "\n{0}\n{1}", prefix, rtb.Text));
                 }
             }

@@ -371,4 +371,173 @@ namespace Obrotro.MetaInstaller
         SuccessRebootRequired = 3010, // 3010; ERROR_SUCCESS_REBOOT_REQUIRED
     }
 
+    /// <summary>
+    /// The result of a run. The process exit code is the numeric value, so the numbers are part
+    /// of the external contract.
+    /// </summary>
+    public enum InstallResult
+    {
+        Success = 0,
+        Failed = 1,
+        PartialSuccess = 2,
+        PartialSuccessAndRebootNeeded = 3,
+        FailureAndRebootNeeded = 4,
+        UserCanceled = 5,
+        BadCommandLineArgument = 6,
+        FailedMedia = 7,
+        SuccessRebootNeeded = 8,
+        FailedPrecheck = 9,
+        InvalidPlatform = 10,
+        FailedLicense = 11,
+        LicenseServerIncompatible = 12,
+        Aborted = 13,
+        AbortedPendingRebootCheck = 14,
+        NewerVersionFound = 15,
+        FileLockReboot = 16,
+        Reboot = 17,
+        UnsupportedComponent = 18
+    }
+
+    public enum InstallMode
+    {
+        Normal,
+        Install,
+        Reconfigure,
+        Remove,
+        Uninstall,
+        AddComponents,
+        Passive,
+        Help
+    }
+
+    public enum InstallUIMode
+    {
+        Normal,
+        Full,
+        Interactive,
+        Quiet
+    }
+
+    public enum InstallState
+    {
+        NotInstalled,
+        Installed,
+        OldVersionInstalled,
+        PartiallyInstalled
+    }
+
+    public enum MediaType
+    {
+        Unknown,
+        Full,
+        Upgrade
+    }
+
+    public enum MsiTargetType
+    {
+        None,
+        Msi32Bit,
+        Msi64Bit
+    }
+
+    /// <summary>
+    /// Windows releases in release order: the code compares them with &lt; and &gt;=.
+    /// </summary>
+    public enum OS
+    {
+        Unknown,
+        Windows2000,
+        Windows2000Server,
+        WindowsXP,
+        WindowsServer2003,
+        WindowsServer2003R2,
+        WindowsVista,
+        WindowsServer2008,
+        Windows7,
+        WindowsServer2008R2,
+        Windows8,
+        WindowsServer2012,
+        WindowsServer2012R2,
+        Windows10,
+        Windows10MS,
+        WindowsServer2016,
+        WindowsServer2019,
+        WindowsServer2022,
+        Windows11,
+        Windows11MS
+    }
+
+    public enum OSInstallation
+    {
+        Undefined,
+        Client,
+        Server,
+        ServerCore,
+        NanoServer
+    }
+
+    /// <summary>
+    /// Reboot levels, compared by value: NoReboot is the lowest.
+    /// </summary>
+    public enum RebootLevel
+    {
+        NoReboot = 0,
+        LazyReboot = 1,
+        ImmediateRebootBeforeConfigure = 2,
+        ImmediateReboot = 3
+    }
+
+    public enum SiteUpgradeStatus
+    {
+        NotUpgraded,
+        Upgraded,
+        PermissionDenied,
+        ServiceNotRunning,
+        ServiceInstanceIssue
+    }
+
+    public enum TestResultStatus
+    {
+        NotRun,
+        Pending,
+        Successful,
+        Warnings,
+        Failed
+    }
+
+    public enum VdaEnvironment
+    {
+        Standard,
+        Desktop,
+        MasterImageMcs,
+        MasterImagePvs,
+        WebSocket
+    }
+
+    public enum LicenseServerTelemetryData
+    {
+        NoSelection,
+        None,
+        Unidentified,
+        Diagnostic
+    }
+
+    public enum VMType
+    {
+        Any,
+        HyperV,
+        VMWare
+    }
+
+    public enum ParseAction
+    {
+        Trim
+    }
+
+    public delegate bool IsCanceledCallback();
+
+    /// <summary>
+    /// Handles a command-line argument that the ArgumentParser itself does not know.
+    /// </summary>
+    public delegate void CustomArgumentParser(string arg);
 }

@@ -12,15 +12,12 @@ using System.Reflection;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
-using Obrotro.Common;
 using Obrotro.Console.Common;
 using Obrotro.MetaInstaller.Analytics;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.Common;
 using Obrotro.MetaInstaller.Server;
 using Obrotro.MetaInstaller.Server.ComponentGroups;
 using Obrotro.MetaInstaller.Properties;
-using Obrotro.MetaInstaller.UI.Common;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller

@@ -7,7 +7,7 @@ using System.Management;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Obrotro.MetaInstaller.Properties;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using ServiceController = System.ServiceProcess.ServiceController;

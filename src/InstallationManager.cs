@@ -1,11 +1,8 @@
 using Obrotro.MetaInstaller.Analytics;
-using Obrotro.MetaInstaller.Environment;
 using Obrotro.MetaInstaller.Exceptions;
 using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Server;
 using Obrotro.MetaInstaller.Server.ComponentGroups;
-using Obrotro.MetaInstaller.StorageController;
-using Obrotro.MetaInstaller.UI.Common;
 using Obrotro.MetaInstaller.Vda.Components;
 using Obrotro.MetaInstaller.VdaComponents.Components;
 using Microsoft.Win32;

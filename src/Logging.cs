@@ -71,8 +71,8 @@ namespace Obrotro.MetaInstaller
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine("DefaultLogPath: User specified log path couldn't be used/created. Exception:{0}", ex.ToString());
-                        Console.WriteLine("DefaultLogPath: Defaulting to system temp directory");
+                        System.Console.WriteLine("DefaultLogPath: User specified log path couldn't be used/created. Exception:{0}", ex.ToString());
+                        System.Console.WriteLine("DefaultLogPath: Defaulting to system temp directory");
                     }
                 }
 
@@ -89,8 +89,8 @@ namespace Obrotro.MetaInstaller
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("DefaultLogPath: Default system Temp directory could not be used. Exception:{0}", ex.ToString());
-                    Console.WriteLine("DefaultLogPath: Logging abandoned");
+                    System.Console.WriteLine("DefaultLogPath: Default system Temp directory could not be used. Exception:{0}", ex.ToString());
+                    System.Console.WriteLine("DefaultLogPath: Logging abandoned");
                 }
                 return _path;
             }
@@ -509,7 +509,7 @@ namespace Obrotro.MetaInstaller
             {
                 lock (this)
                 {
-                    Console.WriteLine(message);
+                    System.Console.WriteLine(message);
                 }
             }
         }

@@ -15,7 +15,7 @@ using Obrotro.MetaInstaller.WizardFramework;
 using Obrotro.MetaInstaller.Properties;
 using Obrotro.MetaInstaller.Vda.Components;
 using Obrotro.MetaInstaller.Vda.ComponentGroups;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using System.Reflection;

@@ -9,9 +9,7 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Reflection;
 using System.ServiceProcess;
-using Obrotro.MetaInstaller.Management;
 using Obrotro.VersionRepository;
-using Obrotro.WebSocket.Enroll.Common;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller
@@ -378,7 +376,7 @@ namespace Obrotro.MetaInstaller
             // later step in this run does not treat the product as still present.
             InstallationEnvironment.UserPrefs.ApplicationType
                 = MetaInstallerApplication.ApplicationType
-                = MetaInstallerApplication.MetainstallerApplicationType.None;
+                = MetaInstallerApplication.MetainstallerApplicationType.Unknown;
         }
 
         /// <summary>
@@ -465,6 +463,28 @@ namespace Obrotro.MetaInstaller
         public IList<Type> RequiredGroups => new List<Type>();
 
         public IList<IInstallableComponent> AllDependencies => new List<IInstallableComponent>();
+
+        /// <summary>
+        /// The setup program has no dependencies, so the flag does not change the answer. As for
+        /// other components, an older version counts as OldVersionInstalled in Normal mode only.
+        /// </summary>
+        public InstallState InstallationStatus(bool takeDependenciesIntoAccount)
+        {
+            if (!CanInstallOnThisMachine() || !AVersionIsInstalled)
+                return InstallState.NotInstalled;
+
+            if (InstallMode.Normal == InstallationEnvironment.InstallationMode && !AlreadyInstalled)
+                return InstallState.OldVersionInstalled;
+
+            return InstallState.Installed;
+        }
+
+        /// <summary>
+        /// The setup program is always copied to its own folder, so an alternate path is ignored.
+        /// </summary>
+        public void ChangeDefaultPath(string alternatePath)
+        {
+        }
 
         #endregion
 

@@ -22,6 +22,12 @@ namespace Obrotro.MetaInstaller
         private bool? alreadyInstalled;
         private bool? aVersionIsInstalled;
 
+        /// <summary>
+        /// The scale of the time estimates (InstallCost, ConfigureCost, UninstallCost) of an MSI
+        /// component, which are measured in seconds.
+        /// </summary>
+        protected const double MsiRatio = 1.0;
+
         protected MsiComponent(InstallationManager manager)
             : base(manager)
         {

@@ -479,7 +479,7 @@ namespace Obrotro.MetaInstaller
                     {
                         // One group that is installed, or in any other non-NotInstalled state, is
                         // enough to keep the key.
-                        if (group.InstallationStatus() != InstallationStatus.NotInstalled)
+                        if (group.InstallationStatus() != InstallState.NotInstalled)
                         {
                             Log.TraceMsg("Atleast one component group installed with this Product Key, hence nothing to delete.");
                             return;

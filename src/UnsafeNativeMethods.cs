@@ -82,6 +82,18 @@ namespace Obrotro.MetaInstaller
         internal const uint S_OK = 0;
         internal const uint E_INVALIDARG = 0x80070057;
 
+        /// <summary>
+        /// Win32 system error codes returned directly by the HTTP Server API configuration calls.
+        /// MS Specification: https://learn.microsoft.com/en-us/windows/win32/debug/system-error-codes--0-499-
+        /// </summary>
+        internal enum WinErrorCode
+        {
+            ERROR_SUCCESS = 0,
+            ERROR_INSUFFICIENT_BUFFER = 122,
+            ERROR_ALREADY_EXISTS = 183,
+            ERROR_NO_MORE_ITEMS = 259
+        }
+
         private const int MAX_APP_NAME = 255;
         private const int MAX_SVC_SHORT_NAME = 63;
 

@@ -1,5 +1,4 @@
 using System;
-using Obrotro.MetaInstaller.Platform;
 using System.Security.Principal;
 
 namespace Obrotro.MetaInstaller

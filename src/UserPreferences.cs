@@ -546,6 +546,30 @@ namespace Obrotro.MetaInstaller
         [XmlElement]
         public string RendezvousProxyConfig { get; set; }
 
+        [XmlElement]
+        public bool AllowClientHostedAppsUrl { get; set; }
+
+        [XmlElement]
+        public WemInfrastructureType WemInfrastructure { get; set; }
+
+        [XmlElement]
+        public string WemCloudConnectors { get; set; }
+
+        [XmlElement]
+        public string WemServerNames { get; set; }
+
+        [XmlElement]
+        public string WemAgentPort { get; set; }
+
+        [XmlElement]
+        public string WemCachedDataSyncPort { get; set; }
+
+        [XmlElement]
+        public bool WemAddFirewallRules { get; set; }
+
+        [XmlElement]
+        public string WemAgentCacheLocation { get; set; }
+
         // Method to reset / initialize all fields to their default values. 
         public void Reset()
         {

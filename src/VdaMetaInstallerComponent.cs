@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Common;
 using System;
 using System.ServiceProcess;
 

@@ -32,6 +32,16 @@ namespace Obrotro.MetaInstaller.Exceptions
             Fatal = true;
         }
 
+        public MetaInstallerException(string message)
+            : this(message, null, null, 0, string.Empty)
+        {
+        }
+
+        public MetaInstallerException(string message, string originator, string parameters, int errorCode)
+            : this(message, originator, parameters, errorCode, string.Empty)
+        {
+        }
+
         public MetaInstallerException(string message, string descriptor)
             : this(message, null, null, 0, descriptor)
         {

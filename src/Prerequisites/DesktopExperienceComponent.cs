@@ -20,7 +20,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
         {
             // Server 2019 and later use the ink and media feature names; every other OS uses the
             // desktop name.
-            if (InstallationEnvironment.IsServerOS && (InstallationEnvironment.OSVersion >= OS.Server2019))
+            if (InstallationEnvironment.IsServerOS && (InstallationEnvironment.OSVersion >= OS.WindowsServer2019))
             {
                 MissingDismFeatures.Add("InkAndHandwritingServices");
                 MissingDismFeatures.Add("ServerMediaFoundation");

@@ -67,7 +67,7 @@ namespace Obrotro.MetaInstaller.ConnectorComponents.Components
 
         public override bool CanInstallOnThisMachine()
         {
-            return base.CanInstallOnThisMachine() && CoreUtilities.IsServerOS && (InstallationEnvironment.OSVersion >= VersionType.Windows_Server_2012);
+            return base.CanInstallOnThisMachine() && CoreUtilities.IsServerOS && (InstallationEnvironment.OSVersion >= OS.WindowsServer2012);
         }
 
         public override bool IsShared

@@ -6,7 +6,7 @@ using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.PrintServer.Components;
 using Obrotro.MetaInstaller.Properties;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrotro.MetaInstaller.PrintServer.ComponentGroups
 {

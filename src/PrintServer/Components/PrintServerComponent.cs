@@ -1,7 +1,6 @@
 using System;
 
 using Obrotro.MetaInstaller;
-using Obrotro.MetaInstaller.Activities;
 using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Properties;
 using Obrotro.MetaInstaller.Components;

@@ -2,7 +2,6 @@ namespace Obrotro.MetaInstaller.Server.Components
 {
     using System.Collections.Generic;
     using Obrotro.MetaInstaller.Exceptions;
-    using Obrotro.MetaInstaller.Helpers;
     using Obrotro.MetaInstaller.Prerequisites;
     using Obrotro.MetaInstaller.Properties;
 

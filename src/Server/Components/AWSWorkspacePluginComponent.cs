@@ -1,6 +1,5 @@
 namespace Obrotro.MetaInstaller.Server.Components
 {
-    using Obrotro.MetaInstaller.Helpers;
     using Obrotro.MetaInstaller.Properties;
 
     /// <summary>

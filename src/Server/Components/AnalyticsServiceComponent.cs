@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Helpers;
 using Obrotro.MetaInstaller.Properties;
 
 namespace Obrotro.MetaInstaller.Server.Components

@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.Helpers;
 using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Properties;
 

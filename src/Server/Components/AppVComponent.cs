@@ -1,7 +1,6 @@
 namespace Obrotro.MetaInstaller.Server.Components
 {
     using Obrotro.MetaInstaller;
-    using Obrotro.MetaInstaller.Server.Utils;
 
     /// <summary>
     /// Snap-in package for the studio; it does not call the base check, so only the operating

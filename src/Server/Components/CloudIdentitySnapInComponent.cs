@@ -2,7 +2,6 @@ namespace Obrotro.MetaInstaller.Server.Components
 {
     using Obrotro.MetaInstaller;
     using Obrotro.MetaInstaller.Prerequisites;
-    using Obrotro.MetaInstaller.Server.Utils;
 
     /// <summary>
     /// Both architectures share one upgrade code, so installed x86 and x64 packages are found as

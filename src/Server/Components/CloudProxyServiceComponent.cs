@@ -2,7 +2,6 @@ namespace Obrotro.MetaInstaller.Server.Components
 {
     using Obrotro.MetaInstaller;
     using Obrotro.MetaInstaller.Properties;
-    using Obrotro.MetaInstaller.Server.Prerequisites;
 
     /// <summary>
     /// The same package file serves both architectures.

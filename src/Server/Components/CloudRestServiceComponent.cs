@@ -2,7 +2,6 @@ namespace Obrotro.MetaInstaller.Server.Components
 {
     using Obrotro.MetaInstaller;
     using Obrotro.MetaInstaller.Properties;
-    using Obrotro.MetaInstaller.Server.Prerequisites;
 
     /// <summary>
     /// Installs the REST API service from one package shared by both architectures; it uses the

@@ -1,8 +1,6 @@
 namespace Obrotro.MetaInstaller.Server.Components
 {
     using Obrotro.MetaInstaller;
-    using Obrotro.MetaInstaller.Server.Prerequisites;
-    using Obrotro.MetaInstaller.Server.Utils;
 
     /// <summary>
     /// Installs the configuration logging service; its snap-in is listed as a dependency so the

@@ -4,8 +4,6 @@ namespace Obrotro.MetaInstaller.Server.Components
     using System.Globalization;
 
     using Obrotro.MetaInstaller;
-    using Obrotro.MetaInstaller.Server.Prerequisites;
-    using Obrotro.MetaInstaller.Server.Utils;
 
     /// <summary>
     /// Installs the configuration service and passes the controller's product version to its

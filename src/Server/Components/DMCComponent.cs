@@ -5,11 +5,10 @@ namespace Obrotro.MetaInstaller.Server.Components
     using System.IO;
 
     using Obrotro.MetaInstaller.Properties;
-    using Obrotro.MetaInstaller.Server.Prerequisites;
 
     using Microsoft.Win32;
 
-    using RegistryUtilities = Obrotro.MetaInstaller.Server.Utils.RegistryUtilities;
+    using RegistryUtilities = Obrotro.MetaInstaller.RegistryUtilities;
 
     /// <summary>
     /// Installs the monitoring console. It chooses between the current package and a newer

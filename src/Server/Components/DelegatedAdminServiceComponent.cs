@@ -2,8 +2,6 @@ namespace Obrotro.MetaInstaller.Server.Components
 {
     using Obrotro.MetaInstaller;
     using Obrotro.MetaInstaller.Prerequisites;
-    using Obrotro.MetaInstaller.Server.Prerequisites;
-    using Obrotro.MetaInstaller.Server.Utils;
 
     /// <summary>
     /// Installs the delegated admin service; it depends on .NET Framework 4.8 and on its own SDK

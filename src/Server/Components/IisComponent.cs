@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using Common;
 using Obrotro.MetaInstaller.Analytics;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.ExceptionLogging;
-using Obrotro.MetaInstaller.Helpers;
 using Obrotro.MetaInstaller.Properties;
 using Microsoft.Win32;
 
@@ -770,7 +767,7 @@ namespace Obrotro.MetaInstaller.Server.Components
             this.missingIisFeatures.Add("IIS-IPSecurity");
 
             // This extra feature is only required on server editions at 2012 R2 or later.
-            if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OS.Windows2012R2)
+            if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OS.WindowsServer2012R2)
             {
                 // Server 2012R2 also has this feature since it has .NET Framework 3.5
                 this.missingIisFeatures.Add("NetFx3ServerFeatures");

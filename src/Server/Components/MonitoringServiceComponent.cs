@@ -1,5 +1,4 @@
 using System.IO;
-using Obrotro.Console.Utilities.Logging;
 using Obrotro.MetaInstaller.Properties;
 
 namespace Obrotro.MetaInstaller.Server.Components

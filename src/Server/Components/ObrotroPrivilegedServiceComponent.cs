@@ -3,7 +3,6 @@ namespace Obrotro.MetaInstaller.Server.Components
     using Obrotro.MetaInstaller;
     using Obrotro.MetaInstaller.Prerequisites;
     using Obrotro.MetaInstaller.Server.ComponentGroups;
-    using Obrotro.MetaInstaller.Server.Utils;
 
     /// <summary>
     /// Ships only a 64-bit package; the 32-bit path is empty and the 32-bit upgrade code is all

@@ -1,4 +1,3 @@
-using Obrotro.Console.Utilities.Logging;
 using Obrotro.MetaInstaller.Properties;
 
 namespace Obrotro.MetaInstaller.Server.Components

@@ -1,5 +1,4 @@
 using Obrotro.MetaInstaller.Vda.Components;
-using Obrotro.MetaInstaller.Vda.Helpers;
 
 namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 {
@@ -12,17 +11,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
     using Obrotro.MetaInstaller.Components;
     using Obrotro.MetaInstaller.VdaComponents.Components;
     using Obrotro.MetaInstaller.WizardFramework;
-    using Obrotro.MetaInstaller.UIProperties;
-    using Obrotro.MetaInstaller.VdaComponents.UIProperties;
-    using Obrotro.MetaInstaller.VdaComponents.UI.Pages;
     using Microsoft.Win32;
-    using Environment;
-    using Helpers;
-    using Obrotro.MetaInstaller.VdaComponents.Resources;
-    using Obrotro.MetaInstaller.VdaComponents.InstallerBootstrapper;
-    using Obrotro.Logging.Sdk;
-    using Obrotro.MetaInstaller.Environment;
-    using Obrotro.VersionRepository.Sdk;
 
     ////////////////////////////////////////////////////////////////////////////////
     // This class defines basic properties of a ComponentGroup, as well as the
@@ -98,7 +87,7 @@ namespace Obrotro.MetaInstaller.Vda.ComponentGroups
 
             // CtxBackup is accepted by /includeadditional only when the machine is not app-server
             // client capable. It stays valid for /exclude in every case.
-            if (!global::Obrotro.MetaInstaller.Vda.Helpers.CoreUtilities.IsAppServerClientCapable)
+            if (!CoreUtilities.IsAppServerClientCapable)
             {
                 InstallationEnvironment.UserPrefs.ValidIncludeAdditionalComponentsList.Add(Manager.GetComponent(typeof(CtxBackupComponent)).Name);
             }

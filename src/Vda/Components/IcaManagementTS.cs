@@ -361,7 +361,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 Dependencies.Add(Manager.GetComponent(typeof(Obrotro.MetaInstaller.Prerequisites.RdsComponents)));
 
                 // RD Desktop Experience prereqs are supported only until 2012
-                if (InstallationEnvironment.OSVersion < OSVersions.W2K12)
+                if (InstallationEnvironment.OSVersion < OS.WindowsServer2012)
                 {
                     Dependencies.Add(Manager.GetComponent(typeof(DesktopExperienceComponent)));
                 }

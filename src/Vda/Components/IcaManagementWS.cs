@@ -410,7 +410,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 {
                     // Checks the role only on Server 2012 or later with DISM available; everything
                     // else counts as not installed.
-                    if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OSVersion.Server2012)
+                    if (InstallationEnvironment.IsServerOS && InstallationEnvironment.OSVersion >= OS.WindowsServer2012)
                     {
                         var features = new List<string>{ "Remote-Desktop-Services" };
                         _isRdsHostInstalled = CoreUtilities.DetectInstalledFeatures(features);
@@ -452,7 +452,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                     throw new MetaInstallerException(string.Format(CultureInfo.CurrentCulture, Resources.WarningRDSHInstalled), "InvalidPlatform");
 
                 //This is a pre-requisite for server VDI because install of Desktop Experience on R2012 will indeed set HidePremResources to 1
-                if (InstallationEnvironment.OSVersion < OSVersion.ServerR2012R2CU)
+                if (InstallationEnvironment.OSVersion < OS.WindowsServer2012R2)
                     Dependencies.Add(Manager.GetComponent(typeof(DesktopExperienceComponent)));
 
                 Dependencies.Add(Manager.GetComponent(typeof(RemoteAssistanceComponent)));

@@ -1,8 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.ServiceProcess;
-using Obrotro.Common;
 using Obrotro.MetaInstaller.Exceptions;
 using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Properties;
@@ -78,17 +78,17 @@ namespace Obrotro.MetaInstaller.Vda.Components
         /// Related products removed when this package installs; the names next to each code are
         /// labels only.
         /// </summary>
-        protected override Collection<string> RemoveDuringInstallUpgradeCodes
+        protected override Dictionary<string, string> RemoveDuringInstallUpgradeCodes
         {
             get
             {
-                return new Collection<string>()
+                return new Dictionary<string, string>()
                 {
-                    "{83155C33-D41D-449A-A720-689A0CA55746}", // PolicyAdminWS
-                    "{DBAE9AAB-167E-4A78-A9A2-8EAF0B4AE67E}", // ObrotroHDXWMIProvider-x64
-                    "{67A16C0A-F797-414D-AB8D-C0818C8DE51F}", // ObrotroHDXMediaStreamForFlash-ServerInstall-x64
-                    "{9F62F192-E0FB-4615-A686-BD79D40E8970}", // ObrotroMMCR-x64
-                    "{8B2A71EC-26E8-4479-9FD6-981977A00531}" // ObrotroRadarAgent-x64
+                    { "{83155C33-D41D-449A-A720-689A0CA55746}", "PolicyAdminWS" },
+                    { "{DBAE9AAB-167E-4A78-A9A2-8EAF0B4AE67E}", "ObrotroHDXWMIProvider-x64" },
+                    { "{67A16C0A-F797-414D-AB8D-C0818C8DE51F}", "ObrotroHDXMediaStreamForFlash-ServerInstall-x64" },
+                    { "{9F62F192-E0FB-4615-A686-BD79D40E8970}", "ObrotroMMCR-x64" },
+                    { "{8B2A71EC-26E8-4479-9FD6-981977A00531}", "ObrotroRadarAgent-x64" },
                 };
             }
         }
@@ -333,8 +333,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 Dependencies.Add(Manager.GetComponent(typeof(RdsComponents)));
 
                 // Windows versions are compared by their ordinal values, so this depends on the
-                // order in which the ObrotroOSVersion enum is declared.
-                if ((int)InstallationEnvironment.OSVersion < (int)ObrotroOSVersion.Win2012R2)
+                // order in which the OS enum is declared.
+                if ((int)InstallationEnvironment.OSVersion < (int)OS.WindowsServer2012R2)
                 {
                     Dependencies.Add(Manager.GetComponent(typeof(DesktopExperienceComponent)));
                 }

@@ -8,13 +8,11 @@ using System.IO;
 using System.ServiceProcess;
 using System.Xml.Serialization;
 using System.Xml.Linq;
-using Obrotro.Common;
 using Obrotro.MetaInstaller;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.Prerequisites.Dependencies;
+using Obrotro.MetaInstaller.Prerequisites;
 using Obrotro.MetaInstaller.Properties;
 using Microsoft.Win32;
-using VersionRepository;
 
 namespace Obrotro.MetaInstaller.Vda.Components
 {
@@ -91,15 +89,15 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
         #region Methods
 
-        protected override Collection<string> RemoveDuringInstallUpgradeCodes
+        protected override Dictionary<string, string> RemoveDuringInstallUpgradeCodes
         {
             get
             {
-                return new Collection<string>()
+                return new Dictionary<string, string>()
                 {
-                    "{83155C33-D41D-449A-A720-689A0CA55746}", // PolicyAdminWS
-                    "{9F62F192-E0FB-4615-A686-BD79D40E8970}", // ObrotroMMCR-x64
-                    "{8B2A71EC-26E8-4479-9FD6-981977A00531}"  // ObrotroRadarAgent-x64
+                    { "{83155C33-D41D-449A-A720-689A0CA55746}", "PolicyAdminWS" },
+                    { "{9F62F192-E0FB-4615-A686-BD79D40E8970}", "ObrotroMMCR-x64" },
+                    { "{8B2A71EC-26E8-4479-9FD6-981977A00531}", "ObrotroRadarAgent-x64" },
                 };
             }
         }
@@ -125,9 +123,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 }
             }
 
-            // REMOTEPC is set only for the Basic32Bit environment mode on a machine that is not
+            // REMOTEPC is set only for the Desktop environment mode on a machine that is not
             // virtual.
-            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == UserSetPreferences.EnvironmentModes.Basic32Bit &&
+            if (InstallationEnvironment.UserPrefs.VdaEnvironmentMode == VdaEnvironment.Desktop &&
                 !InstallationEnvironment.UserPrefs.IsVirtualMachine)
             {
                 msiParams.Append("REMOTEPC", "1");
@@ -413,7 +411,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                     // The Remote-Desktop-Services role is checked only on server OS from Windows
                     // Server 2008 R2 onward.
                     if (InstallationEnvironment.IsServerOS && 
-                        (int)InstallationEnvironment.OSVersion >= (int)ObrotroOSVersion.Win2008R2)
+                        (int)InstallationEnvironment.OSVersion >= (int)OS.WindowsServer2008R2)
                     {
                         List<String> roleList = new List<string>() { @"Remote-Desktop-Services" };
                         _isRdsHostInstalled = CoreUtilities.DetectInstalledFeatures(roleList);
@@ -477,7 +475,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 }
 
                 // Windows versions are compared by their ordinal enum values, as in IcaTS.
-                if ((int)InstallationEnvironment.OSVersion < (int)ObrotroOSVersion.Win2012R2)
+                if ((int)InstallationEnvironment.OSVersion < (int)OS.WindowsServer2012R2)
                 {
                     Dependencies.Add(Manager.GetComponent(typeof(DesktopExperienceComponent)));
                 }

@@ -1,6 +1,4 @@
 using System;
-using Obrotro.MetaInstaller.Config;
-using Obrotro.MetaInstaller.Utils;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller.Vda.Components

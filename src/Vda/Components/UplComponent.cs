@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Utils;
 using System.Collections.Generic;
 
 namespace Obrotro.MetaInstaller.Vda.Components

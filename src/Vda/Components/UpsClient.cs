@@ -1,7 +1,6 @@
 using System.IO;
 using System;
 using Obrotro.MetaInstaller.Prerequisites;
-using Obrotro.MetaInstaller.Utils;
 
 namespace Obrotro.MetaInstaller.Vda.Components
 {

@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 
-using Obrotro.MetaInstaller.Utils;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller.Vda.Components

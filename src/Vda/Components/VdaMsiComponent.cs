@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Utils;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller.Vda.Components

@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Utils;
 
 namespace Obrotro.MetaInstaller.Vda.Components
 {

@@ -1,4 +1,3 @@
-using Obrotro.MetaInstaller.Utils;
 using Obrotro.MetaInstaller.Prerequisites;
 
 namespace Obrotro.MetaInstaller.Vda.Components

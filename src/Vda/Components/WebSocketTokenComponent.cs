@@ -4,7 +4,6 @@ using System.IO;
 using Obrotro.MetaInstaller.Analytics;
 using Obrotro.MetaInstaller.Exceptions;
 using Obrotro.MetaInstaller.Properties;
-using Obrotro.MetaInstaller.Utils;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller.Vda.Components

@@ -5,6 +5,7 @@ using Obrotro.MetaInstaller.Vda.Components;
 using System.Collections.ObjectModel;
 using System.IO;
 using System;
+using System.Collections.Generic;
 using AnalyticsSession = Obrotro.MetaInstaller.Analytics.Session;
 
 
@@ -66,10 +67,10 @@ namespace Obrotro.MetaInstaller.Vda.Components
         /// <summary>
         /// RemoveDuringInstallUpgradeCodes version of the Workspace Environment Management Agent msi that was previously installed
         /// </summary>
-        protected override Collection<string> RemoveDuringInstallUpgradeCodes
+        protected override Dictionary<string, string> RemoveDuringInstallUpgradeCodes
         {
             // A new collection is built on every read, so callers cannot change the stored list.
-            get { return new Collection<string> { "{F00F0552-77AE-4886-B729-EB26B5089833}" }; } //v1.0.4
+            get { return new Dictionary<string, string> { { "{F00F0552-77AE-4886-B729-EB26B5089833}", "WemAgent v1.0.4" } }; } //v1.0.4
         }
 
         // The name of this component for display purposes
