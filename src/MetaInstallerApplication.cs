@@ -405,7 +405,9 @@ namespace Obrotro.MetaInstaller
                     }
                     else
                     {
-                        dispatcher.Invoke(new Action(PrivateHideSplashScreen));
+                        // The Delegate overload exists in every WindowsBase, Mono's too, so a quiet run
+                        // that passes through here does not fail on a missing Invoke(Action).
+                        dispatcher.Invoke((Delegate)new Action(PrivateHideSplashScreen));
                     }
                 }
             }

@@ -112,6 +112,11 @@ namespace Obrotro.MetaInstaller.Properties {
                 return ResourceManager.GetString("ComponentARR", resourceCulture);
             }
         }
+        public static string ComponentAspNetCore6X86 {
+            get {
+                return ResourceManager.GetString("ComponentAspNetCore6X86", resourceCulture);
+            }
+        }
         public static string ComponentAspNetCore8X86 {
             get {
                 return ResourceManager.GetString("ComponentAspNetCore8X86", resourceCulture);
@@ -251,6 +256,11 @@ namespace Obrotro.MetaInstaller.Properties {
         public static string ComponentDotNet48 {
             get {
                 return ResourceManager.GetString("ComponentDotNet48", resourceCulture);
+            }
+        }
+        public static string ComponentDotNet6DesktopRuntimeX86 {
+            get {
+                return ResourceManager.GetString("ComponentDotNet6DesktopRuntimeX86", resourceCulture);
             }
         }
         public static string ComponentDotNet8DesktopRuntimeX86 {

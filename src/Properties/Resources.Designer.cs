@@ -454,6 +454,18 @@ namespace Obrotro.MetaInstaller.Properties {
             }
         }
         
+        public static string ComponentIcaTs {
+            get {
+                return ResourceManager.GetString("ComponentIcaTs", resourceCulture);
+            }
+        }
+        
+        public static string ComponentIcaWs {
+            get {
+                return ResourceManager.GetString("ComponentIcaWs", resourceCulture);
+            }
+        }
+        
         public static string ComponentInstallFailed {
             get {
                 return ResourceManager.GetString("ComponentInstallFailed", resourceCulture);
@@ -463,6 +475,18 @@ namespace Obrotro.MetaInstaller.Properties {
         public static string ComponentMSIDefaultErrorReason {
             get {
                 return ResourceManager.GetString("ComponentMSIDefaultErrorReason", resourceCulture);
+            }
+        }
+        
+        public static string ComponentObrotroFilesForOutlook {
+            get {
+                return ResourceManager.GetString("ComponentObrotroFilesForOutlook", resourceCulture);
+            }
+        }
+        
+        public static string ComponentObrotroFilesForWindows {
+            get {
+                return ResourceManager.GetString("ComponentObrotroFilesForWindows", resourceCulture);
             }
         }
         
@@ -484,9 +508,21 @@ namespace Obrotro.MetaInstaller.Properties {
             }
         }
         
+        public static string ComponentSupportabilityTools {
+            get {
+                return ResourceManager.GetString("ComponentSupportabilityTools", resourceCulture);
+            }
+        }
+        
         public static string ComponentVCRuntimeInstallCopyFail {
             get {
                 return ResourceManager.GetString("ComponentVCRuntimeInstallCopyFail", resourceCulture);
+            }
+        }
+        
+        public static string ComponentWemAgent {
+            get {
+                return ResourceManager.GetString("ComponentWemAgent", resourceCulture);
             }
         }
         
