@@ -276,7 +276,9 @@ namespace Obrotro.MetaInstaller
                     hostName = Dns.GetHostName();
                 }
 
+                // Only a real DNS domain is appended (not placeholders such as "(none)").
                 if (!string.IsNullOrEmpty(domainName) &&
+                    domainName.All(c => char.IsLetterOrDigit(c) || c == '-' || c == '.') &&
                     !hostName.EndsWith("." + domainName, StringComparison.OrdinalIgnoreCase))
                 {
                     return hostName + "." + domainName;

@@ -333,6 +333,19 @@ namespace Obrotro.MetaInstaller
                     {
                         data.MsiErrorCode = code;
                         errorLine = text;
+
+                        // The same error is usually logged twice; the "Product: NAME -- Error
+                        // NNNN." form carries the details (action, location, command).
+                        string detailed = "-- Error " + match.Groups[1].Value + ".";
+                        for (int j = i - 1; j >= 0 && j >= i - 10; j--)
+                        {
+                            string earlier = StripMsiLinePrefix(lines[j]);
+                            if (earlier.IndexOf(detailed, StringComparison.OrdinalIgnoreCase) >= 0)
+                            {
+                                errorLine = earlier;
+                                break;
+                            }
+                        }
                     }
 
                     continue;

@@ -108,9 +108,31 @@ namespace Obrotro.MetaInstaller
             {
                 if (takeMutexBack)
                 {
-                    MsiGlobalMutexHelper.LockGlobalMutex();
+                    TakeInstallerMutexBack();
                 }
             }
+        }
+
+        /// <summary>
+        /// Takes the Windows Installer mutex back for the VDA setup once the program that needed
+        /// it has ended. The Windows Installer service may take a moment to let it go; if it is
+        /// still in use after a minute, setup goes on without holding it rather than failing
+        /// (MsiGlobalMutexHelper.LockGlobalMutex ends setup when the mutex is taken).
+        /// </summary>
+        private static void TakeInstallerMutexBack()
+        {
+            for (int second = 0; second < 60 && MsiGlobalMutexHelper.IsLocked; second++)
+            {
+                Thread.Sleep(1000);
+            }
+
+            if (MsiGlobalMutexHelper.IsLocked)
+            {
+                Log.TraceErr("The Windows Installer mutex is still in use; setup goes on without holding it.");
+                return;
+            }
+
+            MsiGlobalMutexHelper.LockGlobalMutex();
         }
 
         /// <summary>
@@ -237,8 +259,7 @@ namespace Obrotro.MetaInstaller
             get
             {
                 return InstallationEnvironment.UserPrefs == null ||
-                       InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Quiet ||
-                       !System.Environment.UserInteractive;
+                       InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Quiet;
             }
         }
 
