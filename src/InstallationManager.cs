@@ -452,6 +452,10 @@ namespace Obrotro.MetaInstaller
                 {
                     componentType = typeof(ConnectorMetaInstallerComponent);
                 }
+                else if (ProductName == ProductName.SSPR)
+                {
+                    componentType = typeof(SSPRMetaInstallerComponent);
+                }
             }
 
             IInstallableComponent component;
