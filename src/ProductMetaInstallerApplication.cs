@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using Obrotro.MetaInstaller.Properties;
 using Obrotro.MetaInstaller.WizardFramework;
+using Obrotro.MetaInstaller.WizardFramework.Pages;
 
 namespace Obrotro.MetaInstaller
 {
@@ -37,14 +38,28 @@ namespace Obrotro.MetaInstaller
             return new Collection<ProductMsiInfo>();
         }
 
+        /// <summary>
+        /// The wizard of the job InstallationEnvironment.InstallationMode names; the WPF
+        /// application calls Initialize, which gives it its pages.
+        /// </summary>
         public override MainWindowViewModel CreateWizardViewModel()
         {
             return new MainWindowViewModel();
         }
 
+        /// <summary>
+        /// Asks, in a window of one page, whether to add components (Install), remove them or
+        /// reconfigure them; null when the user cancels, which quits.
+        /// </summary>
         public override InstallMode? ShowArpPage()
         {
-            return null;
+            ArpPageViewModel page = new ArpPageViewModel();
+            using (MainWindowViewModel wizard = new MainWindowViewModel(page))
+            {
+                wizard.Initialize();
+                MainWindow.ShowWizard(wizard);
+                return wizard.IsFinished && !wizard.Canceled ? page.Mode : (InstallMode?)null;
+            }
         }
 
         protected override void ParseArguments(string[] args)

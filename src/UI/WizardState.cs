@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace Obrotro.MetaInstaller.UI;
 
@@ -31,4 +32,30 @@ public class WizardState
     /// Gets the names of installable components
     /// </summary>
     public Collection<string> Prerequisites => _prereqs;
+
+    /// <summary>
+    /// The wizard state kept in the preferences' Metadata, which UserPreferences saves for a
+    /// resume after a reboot; a new one is added there when there is none yet.
+    /// </summary>
+    public static WizardState Of(UserPreferences preferences)
+    {
+        WizardState state = preferences.Metadata.OfType<WizardState>().FirstOrDefault();
+        if (state == null)
+        {
+            state = new WizardState();
+            preferences.Metadata.Add(state);
+        }
+        return state;
+    }
+
+    /// <summary>
+    /// Records that a page was shown; each page is listed once, in the order first shown.
+    /// </summary>
+    public void Visit(string page)
+    {
+        if (!_pages.Contains(page))
+        {
+            _pages.Add(page);
+        }
+    }
 }

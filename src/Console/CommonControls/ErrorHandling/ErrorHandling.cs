@@ -1,4 +1,6 @@
 using System;
+using System.Windows.Input;
+using Obrotro.MetaInstaller.UI.Common.ViewModels;
 
 namespace Obrotro.Console.CommonControls.ErrorHandling
 {
@@ -12,6 +14,14 @@ namespace Obrotro.Console.CommonControls.ErrorHandling
         public static void RegisterExceptionIdentityHelper(Func<Exception, string> helper)
         {
             identityHelper = helper;
+        }
+
+        /// <summary>
+        /// The error's identifier; empty when no helper is registered.
+        /// </summary>
+        public static string GetErrorId(Exception error)
+        {
+            return identityHelper == null ? string.Empty : identityHelper(error);
         }
     }
 
@@ -27,19 +37,41 @@ namespace Obrotro.Console.CommonControls.ErrorHandling
         {
             messageGenerator = generator;
         }
+
+        /// <summary>
+        /// The message for the user; the exception's own message when no generator is registered.
+        /// </summary>
+        public static string GetMessage(Exception error)
+        {
+            return messageGenerator == null ? error.Message : messageGenerator(error);
+        }
     }
 
     /// <summary>
-    /// The error page's view model: an error is reported through the helper that the program
-    /// registers.
+    /// The error page's view model (shown as ErrorView): the message and identifier of an error,
+    /// and a command that reports it through the helper that the program registers.
     /// </summary>
-    public class ErrorViewModel
+    public class ErrorViewModel : BaseViewModel
     {
         private static Action<Exception> errorReportHelper;
+
+        public ErrorViewModel(Exception error)
+        {
+            Error = error;
+            ReportCommand = new RelayCommand(() => errorReportHelper(Error), () => errorReportHelper != null);
+        }
 
         public static void RegisterErrorReportHelper(Action<Exception> helper)
         {
             errorReportHelper = helper;
         }
+
+        public Exception Error { get; }
+
+        public string Message => ExceptionHelper.GetMessage(Error);
+
+        public string ErrorId => ErrorIdHelper.GetErrorId(Error);
+
+        public ICommand ReportCommand { get; }
     }
 }
