@@ -140,8 +140,10 @@ namespace Obrotro.MetaInstaller
                 else
                 {
                     // Reset before invoking so an earlier signal cannot let WaitOne return early.
+                    // The Delegate overload exists in every WindowsBase, Mono's too, so the quiet
+                    // media check does not fail on a missing Invoke(Action).
                     FinishedSearch.Reset();
-                    dispatcher.Invoke(new Action(() => OleSafeThread(mediaType)));
+                    dispatcher.Invoke((Delegate)new Action(() => OleSafeThread(mediaType)));
                     FinishedSearch.WaitOne();
                 }
             }

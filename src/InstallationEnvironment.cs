@@ -508,13 +508,14 @@ namespace Obrotro.MetaInstaller
 				Log.TraceMsg("{0}: Failed to find the MediaID file at '{1}'", me.Name, fullPath);
 
 				// fallback for full path (x64 or x86 dirs)
-				// Remove the last dir and then start verifying
-				string dir = verifyPath.Substring(0, verifyPath.LastIndexOf('\\'));
+				// Remove the last dir and then start verifying (the separator is a backslash on
+				// Windows, a slash under Mono on Linux)
+				string dir = verifyPath.Substring(0, verifyPath.LastIndexOf(Path.DirectorySeparatorChar));
 
 				// Remove double backslash
-				if ((verifyPath.Length == (verifyPath.LastIndexOf('\\') + 1)) && (verifyPath.Length > 3))
+				if ((verifyPath.Length == (verifyPath.LastIndexOf(Path.DirectorySeparatorChar) + 1)) && (verifyPath.Length > 3))
 				{
-					dir = dir.Substring(0, dir.LastIndexOf('\\'));
+					dir = dir.Substring(0, dir.LastIndexOf(Path.DirectorySeparatorChar));
 				}
 
 				fullPath = Path.Combine(dir, mediaIdFile);

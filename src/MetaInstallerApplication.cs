@@ -1305,6 +1305,13 @@ namespace Obrotro.MetaInstaller
                     Log.TraceMsg("Upgrade check, {0} components need upgrading", InstallationEnvironment.UserPrefs.PreselectedComponents.Count);
                 }
             }
+
+            // Without a user interface to choose the mode, a run not told to remove installs.
+            if (InstallationEnvironment.UserPrefs.UIMode == InstallUIMode.Quiet && InstallationEnvironment.InstallationMode == InstallMode.Normal)
+            {
+                InstallationEnvironment.InstallationMode = InstallMode.Install;
+            }
+
             // Have to do this before fetching the file version later so that the names will be correctly set.
             foreach (IInstallableComponentGroup element in InstallationEnvironment.AvailableInstallationGroups)
             {

@@ -664,7 +664,9 @@ namespace Obrotro.MetaInstaller
             // Without a main module no ARP entry is written and Install still returns without
             // error.
             if (curModule == null) return;
-            string metaInstallerName = Path.GetFileName(curModule.FileName);
+            // The setup program's file, as CopyMetaInstallerToObrotroFolder copies it (under Mono
+            // the main module is the runtime, not the program).
+            string metaInstallerName = Path.GetFileName(System.Windows.Forms.Application.ExecutablePath);
             string destFile = Path.Combine(installPath, metaInstallerName);
             // The path is quoted so a folder with spaces is passed as one argument, for example
             // "C:\Program Files\X\setup.exe" /removeall.

@@ -575,7 +575,9 @@ namespace Obrotro.MetaInstaller
         {
             // Since this is initialization method, working directory and install directory will be initialized here.
             WorkingDirectory = Path.Combine(Path.GetTempPath(), @"Obrotro\XenDesktop Installer\");
-            InstallDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
+            // Mono answers "" for ProgramFiles; Windows' known folder is the same folder.
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            InstallDirectory = Path.Combine(programFiles.Length > 0 ? programFiles : ApiUtilities.GetKnownFolderPath(UnsafeNativeMethods.ProgramFiles), @"Obrotro");
             // Reset clears only the metadata. The component lists, service start types and MSI
             // results keep their contents across resets.
             this._metadata.Clear();

@@ -38,7 +38,7 @@ typedef int32_t BOOL;
 #define EXPORT __attribute__((visibility("default")))
 
 /* Length of a UTF-16 string in code units. */
-static size_t wlen(const WCHAR *s)
+static __attribute__((unused)) size_t wlen(const WCHAR *s)
 {
     size_t n = 0;
     if (s)
@@ -48,7 +48,7 @@ static size_t wlen(const WCHAR *s)
 }
 
 /* A malloc'ed UTF-8 copy of a UTF-16 string; NULL for NULL. */
-static char *w2u(const WCHAR *s)
+static __attribute__((unused)) char *w2u(const WCHAR *s)
 {
     if (!s)
         return NULL;
@@ -84,7 +84,7 @@ static char *w2u(const WCHAR *s)
  * Converts UTF-8 to UTF-16 into out (capacity cap units, NUL included) when out is not NULL
  * and the text fits; returns the length in UTF-16 units without the NUL.
  */
-static size_t u2w(const char *s, WCHAR *out, size_t cap)
+static __attribute__((unused)) size_t u2w(const char *s, WCHAR *out, size_t cap)
 {
     size_t n = 0;
     const unsigned char *p = (const unsigned char *)(s ? s : "");
@@ -119,7 +119,7 @@ static size_t u2w(const char *s, WCHAR *out, size_t cap)
 }
 
 /* A malloc'ed UTF-16 copy of UTF-8 text. */
-static WCHAR *u2w_alloc(const char *s)
+static __attribute__((unused)) WCHAR *u2w_alloc(const char *s)
 {
     size_t n = u2w(s, NULL, 0);
     WCHAR *w = malloc((n + 1) * sizeof(WCHAR));
@@ -132,7 +132,7 @@ static WCHAR *u2w_alloc(const char *s)
  * *pcch is the capacity in characters on entry and the length without the NUL on return;
  * ERROR_MORE_DATA when it does not fit (nothing is copied then, except the NUL).
  */
-static DWORD copy_out(const char *value, WCHAR *buf, DWORD *pcch)
+static __attribute__((unused)) DWORD copy_out(const char *value, WCHAR *buf, DWORD *pcch)
 {
     size_t len = u2w(value, NULL, 0);
     if (!pcch)
@@ -153,7 +153,7 @@ static DWORD copy_out(const char *value, WCHAR *buf, DWORD *pcch)
 }
 
 /* Windows paths as Linux paths: backslashes become slashes. Changes s in place. */
-static char *to_host_path(char *s)
+static __attribute__((unused)) char *to_host_path(char *s)
 {
     for (char *p = s; p && *p; p++)
         if (*p == '\\')
@@ -162,7 +162,7 @@ static char *to_host_path(char *s)
 }
 
 /* mkdir -p */
-static void make_dirs(const char *path)
+static __attribute__((unused)) void make_dirs(const char *path)
 {
     char buf[4096];
     snprintf(buf, sizeof buf, "%s", path);
@@ -177,7 +177,7 @@ static void make_dirs(const char *path)
 }
 
 /* The stand-in's state folder (see the top of this file); created when missing. */
-static const char *state_dir(void)
+static __attribute__((unused)) const char *state_dir(void)
 {
     static char dir[4096];
     if (!dir[0]) {
@@ -194,7 +194,7 @@ static const char *state_dir(void)
 }
 
 /* path = state_dir()/rel, with the folder that holds it created. */
-static void state_path(char *out, size_t cap, const char *rel)
+static __attribute__((unused)) void state_path(char *out, size_t cap, const char *rel)
 {
     snprintf(out, cap, "%s/%s", state_dir(), rel);
     char *slash = strrchr(out, '/');
@@ -206,7 +206,7 @@ static void state_path(char *out, size_t cap, const char *rel)
 }
 
 /* A whole file as a malloc'ed string, or NULL. */
-static char *read_file(const char *path)
+static __attribute__((unused)) char *read_file(const char *path)
 {
     FILE *f = fopen(path, "rb");
     if (!f)
@@ -227,13 +227,13 @@ static char *read_file(const char *path)
 }
 
 /* Case-insensitive equality of two ASCII strings. */
-static int ieq(const char *a, const char *b)
+static __attribute__((unused)) int ieq(const char *a, const char *b)
 {
     return a && b && strcasecmp(a, b) == 0;
 }
 
 /* Strips trailing CR/LF/blanks in place. */
-static char *rtrim(char *s)
+static __attribute__((unused)) char *rtrim(char *s)
 {
     size_t n = strlen(s);
     while (n > 0 && (s[n - 1] == '\n' || s[n - 1] == '\r' || s[n - 1] == ' ' || s[n - 1] == '\t'))
@@ -242,7 +242,7 @@ static char *rtrim(char *s)
 }
 
 /* The OBROTRO_WINDOWS_ARCH setting, or the machine's own: "x64", "x86" or "arm64". */
-static const char *windows_arch(void)
+static __attribute__((unused)) const char *windows_arch(void)
 {
     const char *a = getenv("OBROTRO_WINDOWS_ARCH");
     if (a && *a)
