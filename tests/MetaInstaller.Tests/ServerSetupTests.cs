@@ -1,0 +1,94 @@
+using System.IO;
+using Xunit;
+
+namespace Obrotro.MetaInstaller.Tests
+{
+    /// <summary>
+    /// The server setup program's jobs, run as a user runs them on the Windows stand-in.
+    /// </summary>
+    public class ServerSetupTests
+    {
+        private const string Groups = "LICENSESERVER,DESKTOPSTUDIO";
+
+        private static string Program(string media)
+        {
+            return Path.Combine(media, "x64", "XenDesktop Setup", "ServerSetup.exe");
+        }
+
+        [Fact]
+        public void HelpIsPrintedWithTheComponentNames()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+
+            ProcessResult help = windows.Setup(Program(windows.MakeMedia()), "/help", "/quiet", "/disableoscheck");
+
+            Assert.Equal((int)InstallResult.Success, help.ExitCode);
+            Assert.Contains("/COMPONENTS", help.Output);
+            Assert.Contains("LICENSESERVER", help.Output);
+            Assert.Contains("/IGNORE_SITE_TEST_FAILURE", help.Output);
+        }
+
+        [Fact]
+        public void UnknownSwitchEndsAsABadCommandLineWithTheReasonAndTheHelp()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+
+            ProcessResult run = windows.Setup(Program(windows.MakeMedia()), "/quiet", "/disableoscheck", "/bogus");
+
+            Assert.Equal((int)InstallResult.BadCommandLineArgument, run.ExitCode);
+            Assert.Contains("BOGUS", run.Output);
+            Assert.Contains("/COMPONENTS", run.Output);
+        }
+
+        [Fact]
+        public void QuietInstallThenRemovalOfOneGroupThenOfAll()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia());
+
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", Groups).ExitCode);
+            Assert.Contains("Licensing", windows.SetupLog);
+            Assert.NotNull(windows.RegistryValue(@"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Desktop Delivery Controller", "DisplayName"));
+            string[] installed = Directory.GetFiles(Path.Combine(windows.State, "msi", "products"));
+
+            int commands = File.ReadAllText(Path.Combine(windows.State, "commands.log")).Length;
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", Groups).ExitCode);
+            Assert.DoesNotContain("msiexec", File.ReadAllText(Path.Combine(windows.State, "commands.log")).Substring(commands));
+
+            Assert.Equal(0, windows.Setup(setup, "/remove", "/components", "DESKTOPSTUDIO", "/quiet", "/disableoscheck").ExitCode);
+            string[] afterRemove = Directory.GetFiles(Path.Combine(windows.State, "msi", "products"));
+            Assert.InRange(afterRemove.Length, 1, installed.Length - 1);
+
+            Assert.Equal(0, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
+            Assert.Null(windows.RegistryValue(@"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Desktop Delivery Controller", "DisplayName"));
+        }
+
+        [Fact]
+        public void FailingPackageEndsTheRunAndItsLogIsAnalysedAndRecorded()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia("--fail", "LicenseServerComponent=1603"));
+
+            ProcessResult run = windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "LICENSESERVER");
+
+            Assert.Equal((int)InstallResult.Failed, run.ExitCode);
+            Assert.Contains("MSI log analysis", windows.SetupLog);
+            Assert.NotNull(windows.RegistryValue(@"HKLM\Software\Obrotro\MetaInstall", "FailedLogs"));
+        }
+
+        [Fact]
+        public void MissingMediaEndsAsFailedMedia()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string media = windows.MakeMedia();
+            foreach (string mediaId in Directory.GetFiles(media, "MediaId_*", SearchOption.AllDirectories))
+            {
+                File.Delete(mediaId);
+            }
+
+            ProcessResult run = windows.Setup(Program(media), "/quiet", "/disableoscheck", "/components", "LICENSESERVER");
+
+            Assert.Equal((int)InstallResult.FailedMedia, run.ExitCode);
+        }
+    }
+}
