@@ -64,6 +64,30 @@ namespace Obrotro.MetaInstaller.Tests
         }
 
         [Fact]
+        public void NoPrereqsInstallsTheProductWithoutItsPrerequisites()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+
+            Assert.Equal(0, windows.Setup(Program(windows.MakeMedia()), "/quiet", "/disableoscheck", "/noprereqs", "/components", "DESKTOPSTUDIO").ExitCode);
+
+            string commands = File.ReadAllText(Path.Combine(windows.State, "commands.log"));
+            Assert.DoesNotContain("vc_redist", commands);
+            Assert.Contains("msiexec /i", commands);
+        }
+
+        [Fact]
+        public void OnlyPrereqsInstallsThePrerequisitesAndNoProductPackage()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+
+            Assert.Equal(0, windows.Setup(Program(windows.MakeMedia()), "/quiet", "/disableoscheck", "/onlyprereqs", "/components", "DESKTOPSTUDIO").ExitCode);
+
+            string commands = File.ReadAllText(Path.Combine(windows.State, "commands.log"));
+            Assert.Contains("vc_redist", commands);
+            Assert.DoesNotContain("msiexec /i", commands);
+        }
+
+        [Fact]
         public void FailingPackageEndsTheRunAndItsLogIsAnalysedAndRecorded()
         {
             WindowsStandIn windows = new WindowsStandIn();
