@@ -151,11 +151,12 @@ namespace Obrotro.MetaInstaller
                     // For a 32-bit package on media started from an x64 folder, the x64 segment is
                     // removed, so the relative path resolves from the parent folder. For example,
                     // "D:\x64" becomes "D:\\", and Path.Combine then appends the relative MSI
-                    // path.
-                    if (MsiTarget == MsiTargetType.Msi32Bit && x64Folder.EndsWith(@"\x64", StringComparison.OrdinalIgnoreCase))
+                    // path. (The separator is a backslash on Windows, a slash under Mono on Linux.)
+                    string x64Segment = Path.DirectorySeparatorChar + "x64";
+                    if (MsiTarget == MsiTargetType.Msi32Bit && x64Folder.EndsWith(x64Segment, StringComparison.OrdinalIgnoreCase))
                     {
                         // 32-bit -- remove the 'x64' component
-                        x64Folder = x64Folder.Replace(@"\x64", @"\");
+                        x64Folder = x64Folder.Replace(x64Segment, Path.DirectorySeparatorChar.ToString());
                     }
                     msiPath = Path.Combine(x64Folder, msiPathToQuery);
                 }

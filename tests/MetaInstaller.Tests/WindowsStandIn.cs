@@ -106,6 +106,32 @@ namespace Obrotro.MetaInstaller.Tests
             }
             return folder;
         }
+
+        /// <summary>
+        /// The names of the products Windows Installer has recorded as installed on this machine.
+        /// </summary>
+        public string[] InstalledProducts()
+        {
+            string products = Path.Combine(State, "msi", "products");
+            return Directory.Exists(products)
+                ? Directory.GetFiles(products, "*.txt").SelectMany(File.ReadAllLines).Where(l => l.StartsWith("ProductName=", StringComparison.Ordinal)).Select(l => l.Substring("ProductName=".Length)).ToArray()
+                : new string[0];
+        }
+
+        /// <summary>
+        /// An environment variable of the runs on this machine (for example OBROTRO_PS_SITE, the
+        /// site the PowerShell stand-in answers from), or null.
+        /// </summary>
+        public string this[string variable]
+        {
+            get { return environment.TryGetValue(variable, out string value) ? value : null; }
+            set { environment[variable] = value; }
+        }
+
+        /// <summary>
+        /// The repository's folder (the one holding MetaInstaller.slnx), for the built programs.
+        /// </summary>
+        public static string RepositoryFolder => Repository;
     }
 
     internal sealed class ProcessResult

@@ -173,6 +173,12 @@ namespace Obrotro.WindowsStandIn
                 }
             }
 
+            // The Windows Media features (none of the releases here is an "N" edition without them).
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\WindowsFeatures\WindowsMediaVersion"))
+            {
+                key.SetValue("Version", "12.0.22621.1");
+            }
+
             // What the firmware says about the machine, as Windows records it: this machine's.
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DESCRIPTION\System\BIOS"))
             {
