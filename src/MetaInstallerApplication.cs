@@ -573,6 +573,15 @@ namespace Obrotro.MetaInstaller
                         extractionDetails.RemoveAt(0);
 
                         arguments = extractionDetails.Any() ? string.Join(" ", extractionDetails.ToArray()) : string.Empty;
+
+                        // The program that Windows starts from this very value after the reboot
+                        // still finds it (a "!" value is deleted only after its command ends):
+                        // that run does not hand over to itself but goes on with the resume.
+                        if (string.Equals(Path.GetFullPath(proc.Replace('\\', Path.DirectorySeparatorChar)),
+                                          Path.GetFullPath(System.Windows.Forms.Application.ExecutablePath), StringComparison.OrdinalIgnoreCase))
+                        {
+                            proc = string.Empty;
+                        }
                     }
                 }
                 catch (Exception)
@@ -1260,7 +1269,9 @@ namespace Obrotro.MetaInstaller
                     {
                         if (group.InstallationStatus(true) == InstallState.OldVersionInstalled)
                         {
-                            InstallationEnvironment.UserPrefs.PreselectedComponents.Add(group);
+                            // A group named on the command line is already preselected.
+                            if (!InstallationEnvironment.UserPrefs.PreselectedComponents.Contains(group))
+                                InstallationEnvironment.UserPrefs.PreselectedComponents.Add(group);
                             Log.TraceMsg("Component {0} needs upgrading", group.Name);
                         }
                     }

@@ -224,8 +224,11 @@ namespace Obrotro.WindowsStandIn
 
         private static int Execute(string name, List<string> args, string text, TextWriter stdout, TextWriter stderr)
         {
-            List<string> switches = args.Where(a => a.StartsWith("/", StringComparison.Ordinal)).Select(a => a.ToLowerInvariant()).ToList();
-            List<string> operands = args.Where(a => !a.StartsWith("/", StringComparison.Ordinal)).ToList();
+            // A switch is "/" and a word ("/s", "/q"); a path of this host ("/usr/share/...", which
+            // the program's own paths are under Mono) is an operand.
+            Func<string, bool> isSwitch = a => a.StartsWith("/", StringComparison.Ordinal) && a.IndexOfAny(new[] { '/', '\\' }, 1) < 0;
+            List<string> switches = args.Where(isSwitch).Select(a => a.ToLowerInvariant()).ToList();
+            List<string> operands = args.Where(a => !isSwitch(a)).ToList();
             switch (name.ToLowerInvariant())
             {
                 case "echo":
