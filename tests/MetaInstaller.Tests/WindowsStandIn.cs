@@ -132,6 +132,29 @@ namespace Obrotro.MetaInstaller.Tests
         /// The repository's folder (the one holding MetaInstaller.slnx), for the built programs.
         /// </summary>
         public static string RepositoryFolder => Repository;
+
+        /// <summary>
+        /// Runs a setup program while another Windows Installer run holds its global mutex
+        /// (Global\_MSIExecute). Mono's named mutexes are seen only within one process, so the
+        /// holder is a small program (built with mcs) that takes the mutex and then runs the setup
+        /// program in its own process, in an application domain of the program's folder.
+        /// </summary>
+        public ProcessResult HoldingInstallerMutex(string program, params string[] args)
+        {
+            string holder = Path.Combine(Root, "MutexHolder.exe");
+            if (!File.Exists(holder))
+            {
+                string source = Path.Combine(Root, "MutexHolder.cs");
+                File.WriteAllText(source,
+                    "using System; using System.Linq; using System.Threading;\n" +
+                    "static class MutexHolder { static int Main(string[] a) {\n" +
+                    "  using (new Mutex(true, @\"Global\\_MSIExecute\")) {\n" +
+                    "    AppDomain setup = AppDomain.CreateDomain(\"setup\", null, new AppDomainSetup { ApplicationBase = System.IO.Path.GetDirectoryName(a[0]) });\n" +
+                    "    return setup.ExecuteAssembly(a[0], a.Skip(1).ToArray()); } } }\n");
+                Assert.Equal(0, Run("mcs", "-out:" + holder, source).ExitCode);
+            }
+            return Run("mono", new[] { holder, program }.Concat(args).ToArray());
+        }
     }
 
     internal sealed class ProcessResult

@@ -86,9 +86,12 @@ namespace Obrotro.CoreUtilities
             {
                 if (mutex != null)
                 {
-                    // Dispose and Close release the same handle; Close after Dispose does nothing
-                    // more. The owning thread is not released through ReleaseMutex here, so the
-                    // mutex becomes free only once every handle to it is closed.
+                    // The owning thread gives up its ownership first (another thread cannot, and
+                    // goes on to close the handle): a runtime may keep an owned mutex by its name
+                    // until then, as Mono does. Dispose and Close release the same handle; Close
+                    // after Dispose does nothing more. The mutex becomes free once every handle to
+                    // it is closed.
+                    try { mutex.ReleaseMutex(); } catch (ApplicationException) { }
                     mutex.Dispose();
                     mutex.Close();
                     mutex = null;
@@ -194,9 +197,10 @@ namespace Obrotro.CoreUtilities
                 }
                 return sb.ToString();
             }
-            catch (ManagementException e)
+            catch (Exception e) when (e is ManagementException || e is NotImplementedException)
             {
-                // Only ManagementException is caught; other WMI failures propagate to the caller.
+                // Only ManagementException, and the NotImplementedException of a runtime without
+                // WMI (Mono), are caught; other WMI failures propagate to the caller.
                 Log.TraceErr("Failed to get commandline of msi exec. {0}", e.Message);
                 return String.Empty;
             }

@@ -527,9 +527,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
                     var versionInfo = FileVersionInfo.GetVersionInfo(exe);
                     if (versionInfo != null)
                     {
-                        // FileVersion can be null when the file has no version resource, and new
-                        // Version(null) in AlreadyInstalled would then throw.
-                        version = versionInfo.FileVersion;
+                        // FileVersion is null or empty when the file has no version resource;
+                        // "0.0.0.0" is kept then, as new Version in AlreadyInstalled would throw.
+                        version = string.IsNullOrEmpty(versionInfo.FileVersion) ? version : versionInfo.FileVersion;
                     }
                 }
             }

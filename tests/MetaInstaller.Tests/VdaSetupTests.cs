@@ -1,0 +1,141 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Obrotro.MetaInstaller.Tests
+{
+    /// <summary>
+    /// The VDA setup program's jobs, run as a user runs them on the Windows stand-in (a
+    /// workstation release: the VDA group is then the single-session one).
+    /// </summary>
+    public class VdaSetupTests
+    {
+        // The stand-in's Windows has no Windows Media feature: a VDA run needs the program's own
+        // acknowledgement to go on without it.
+        private static readonly string[] Quiet = { "/quiet", "/disableoscheck", "/NO_MEDIAFOUNDATION_ACK" };
+
+        private static string Program(string media)
+        {
+            return Path.Combine(media, "x64", "XenDesktop Setup", "VdaSetup.exe");
+        }
+
+        private static string[] Args(params string[] args)
+        {
+            return Quiet.Concat(args).ToArray();
+        }
+
+        private static string Commands(WindowsStandIn windows)
+        {
+            return File.ReadAllText(Path.Combine(windows.State, "commands.log"));
+        }
+
+        private static string Service(WindowsStandIn windows, string name)
+        {
+            return File.ReadAllText(Path.Combine(windows.State, "services", name.ToLowerInvariant() + ".txt"));
+        }
+
+        [Fact]
+        public void QuietInstallOfTheVdaGroupInstallsItsPackagesAndGivesWindowsUpdateBackItsStartType()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+
+            ProcessResult run = windows.Setup(Program(windows.MakeMedia()), Args("/components", "VDA"));
+
+            Assert.Equal((int)InstallResult.Success, run.ExitCode);
+            string[] products = windows.InstalledProducts();
+            Assert.Contains("Obrotro Broker Agent", products);
+            Assert.Contains("Obrotro ICA Management (workstation)", products);
+            Assert.DoesNotContain("Obrotro Workspace App", products);
+            // Windows Update is disabled for the run and given back its start type (demand) after it.
+            string commands = Commands(windows);
+            Assert.True(commands.IndexOf("sc config wuauserv start= disabled") < commands.LastIndexOf("sc config wuauserv start= demand"));
+            Assert.Contains("StartType=3", Service(windows, "wuauserv"));
+        }
+
+        [Fact]
+        public void QuietInstallOfTheVdaAndPluginGroupsAlsoInstallsThePlugins()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+
+            ProcessResult run = windows.Setup(Program(windows.MakeMedia()), Args("/components", "VDA,PLUGINS"));
+
+            Assert.Equal((int)InstallResult.Success, run.ExitCode);
+            Assert.Contains("Obrotro Broker Agent", windows.InstalledProducts());
+            Assert.Contains("Obrotro Workspace App", windows.InstalledProducts());
+        }
+
+        [Fact]
+        public void RemoveAllRemovesTheVdaGroupAndLeavesThePlugins()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            string setup = Program(windows.MakeMedia());
+            Assert.Equal(0, windows.Setup(setup, Args("/components", "VDA,PLUGINS")).ExitCode);
+
+            ProcessResult run = windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck");
+
+            Assert.Equal((int)InstallResult.Success, run.ExitCode);
+            string[] products = windows.InstalledProducts();
+            Assert.DoesNotContain("Obrotro Broker Agent", products);
+            Assert.DoesNotContain("Obrotro ICA Management (workstation)", products);
+            // The plug-in group is ignored on uninstall.
+            Assert.Contains("Obrotro Workspace App", products);
+        }
+
+        [Fact]
+        public void StartWhileAnotherInstallationHoldsTheInstallerMutexFailsBeforeInstallingAnything()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            string setup = Program(windows.MakeMedia());
+
+            ProcessResult run = windows.HoldingInstallerMutex(setup, Args("/components", "VDA"));
+
+            Assert.Equal((int)InstallResult.Failed, run.ExitCode);
+            Assert.Contains("The installation failed", run.Output);
+            // The start-error log, with the owner lookup (msiexec's command lines through WMI,
+            // which Mono does not have: the lookup's failure is logged instead).
+            Assert.Contains("MetaInstallerStartError:", windows.SetupLog);
+            Assert.Contains("Failed to get commandline of msi exec", windows.SetupLog);
+            Assert.False(File.Exists(Path.Combine(windows.State, "commands.log")) && Commands(windows).Contains("msiexec"));
+        }
+
+        [Fact]
+        public void FailingPackageIsTriedFiveTimesWithACleanRetryThenTheRunFails()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            string setup = Program(windows.MakeMedia("--fail", "BrokerAgentComponent=1603"));
+
+            ProcessResult run = windows.Setup(setup, Args("/components", "VDA"));
+
+            Assert.Equal((int)InstallResult.Failed, run.ExitCode);
+            string commands = Commands(windows);
+            Assert.Equal(5, Regex.Matches(commands, @"msiexec /i ""[^""]*BrokerAgent_x64\.msi"" .*=> 1603").Count);
+            // Between the attempts the Windows Installer service is restarted (four times).
+            Assert.Equal(4, Regex.Matches(commands, @"^\S+ cmd /c net start msiserver", RegexOptions.Multiline).Count);
+            Assert.DoesNotContain("Obrotro Broker Agent", windows.InstalledProducts());
+            // The services are given back their start types on a failure too.
+            Assert.Contains("StartType=3", Service(windows, "wuauserv"));
+        }
+
+        [Fact]
+        public void ARunOverAnInstalledVdaStopsItsServicesAndRestoresAndStartsThemAfter()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            string setup = Program(windows.MakeMedia());
+            Assert.Equal(0, windows.Setup(setup, Args("/components", "VDA")).ExitCode);
+            Assert.Contains("State=4", Service(windows, "BrokerAgent"));
+            int before = Commands(windows).Length;
+
+            Assert.Equal(0, windows.Setup(setup, Args("/components", "VDA,PLUGINS")).ExitCode);
+
+            string commands = Commands(windows).Substring(before);
+            int disabled = commands.IndexOf("sc config BrokerAgent start= disabled");
+            int restored = commands.IndexOf("sc config BrokerAgent start= auto");
+            Assert.InRange(disabled, 0, int.MaxValue);
+            Assert.True(restored > disabled, "BrokerAgent's start type is restored after it was disabled");
+            Assert.True(commands.IndexOf("sc start BrokerAgent") > restored, "BrokerAgent is started again");
+            Assert.Contains("StartType=2", Service(windows, "BrokerAgent"));
+            Assert.Contains("State=4", Service(windows, "BrokerAgent"));
+        }
+    }
+}
