@@ -1,5 +1,5 @@
-// Stand-in for the Service Control Manager and its commands "sc" (query, queryex, qc, start,
-// stop, config, create, delete, description) and "net" (start, stop). The services are the
+// Stand-in for the Service Control Manager and its commands "sc" (query, qc, start, stop,
+// config: what the program runs) and "net" (start, stop). The services are the
 // state's services/NAME.txt records: those a fresh Windows has (SeedFreshWindows) and those the
 // stand-in's packages installed. Output and exit codes are those of Windows' sc.exe and net.exe.
 using System;
@@ -248,7 +248,7 @@ namespace Obrotro.WindowsStandIn
             return error;
         }
 
-        /// <summary>"option= value" pairs of sc create / sc config.</summary>
+        /// <summary>"option= value" pairs of sc config.</summary>
         private static Dictionary<string, string> Options(string[] args, int from)
         {
             var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -294,7 +294,6 @@ namespace Obrotro.WindowsStandIn
             switch (command)
             {
                 case "query":
-                case "queryex":
                     if (name == null || name.Contains("="))
                     {
                         foreach (Service s in All().Where(s => s.State == 4))
@@ -409,62 +408,6 @@ namespace Obrotro.WindowsStandIn
                     Console.WriteLine("[SC] ChangeServiceConfig SUCCESS");
                     return 0;
                 }
-
-                case "create":
-                {
-                    if (name == null)
-                    {
-                        return Fail("CreateService", 87);
-                    }
-
-                    if (service != null)
-                    {
-                        return Fail("CreateService", ErrorServiceExists);
-                    }
-
-                    var options = Options(args.ToArray(), 2);
-                    string value;
-                    Service s = new Service { Name = name, DisplayName = options.TryGetValue("DisplayName", out value) ? value : name };
-                    s.BinaryPath = options.TryGetValue("binPath", out value) ? value : "";
-                    int startType = 3;
-                    bool delayed = false;
-                    if (options.TryGetValue("start", out value) && !ParseStartType(value, out startType, out delayed))
-                    {
-                        return Fail("CreateService", 87);
-                    }
-
-                    s.StartType = startType;
-                    s.Delayed = delayed;
-                    if (options.TryGetValue("depend", out value))
-                    {
-                        s.DependsOn = value.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                    }
-
-                    Save(s);
-                    Console.WriteLine("[SC] CreateService SUCCESS");
-                    return 0;
-                }
-
-                case "delete":
-                    if (service == null)
-                    {
-                        return Fail("OpenService", ErrorServiceDoesNotExist);
-                    }
-
-                    Delete(service.Name);
-                    Console.WriteLine("[SC] DeleteService SUCCESS");
-                    return 0;
-
-                case "description":
-                case "failure":
-                case "sdset":
-                    if (service == null)
-                    {
-                        return Fail("OpenService", ErrorServiceDoesNotExist);
-                    }
-
-                    Console.WriteLine("[SC] ChangeServiceConfig2 SUCCESS");
-                    return 0;
 
                 default:
                     Console.WriteLine("[SC] The command {0} is not known to this Windows.", args[0]);
