@@ -340,6 +340,23 @@ namespace Obrotro.MetaInstaller
         }
 
         /// <summary>
+        /// Environment.GetFolderPath, or, where the runtime answers an empty string for Program
+        /// Files, Program Files (x86) or the Windows folder (Mono off Windows), the known folder.
+        /// </summary>
+        public static string GetFolderPath(Environment.SpecialFolder folder)
+        {
+            string path = Environment.GetFolderPath(folder);
+            return path.Length > 0 || !KnownFolders.ContainsKey(folder) ? path : GetKnownFolderPath(KnownFolders[folder]);
+        }
+
+        private static readonly Dictionary<Environment.SpecialFolder, Guid> KnownFolders = new Dictionary<Environment.SpecialFolder, Guid>
+        {
+            { Environment.SpecialFolder.ProgramFiles, UnsafeNativeMethods.ProgramFiles },
+            { Environment.SpecialFolder.ProgramFilesX86, UnsafeNativeMethods.ProgramFilesX86 },
+            { Environment.SpecialFolder.Windows, UnsafeNativeMethods.Windows },
+        };
+
+        /// <summary>
         /// Programmatically convert 64-bit file system paths to 32-bit paths on a 64-bit OS.
         /// </summary>
         /// <param name="installationPath">The path to be converted</param>

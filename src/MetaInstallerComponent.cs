@@ -329,11 +329,11 @@ namespace Obrotro.MetaInstaller
             // If Component is VDA, delete the HDX folder.
             if (CoreUtilities.IsVdaMetaInstaller)
             {
-                var HDXCoreFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro\HDX");
+                var HDXCoreFolder = Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro\HDX");
                 if (Directory.Exists(HDXCoreFolder)) 
                     { CoreUtilities.RemoveDirectoryRecursiveDelayed(HDXCoreFolder); }
 
-                HDXCoreFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Obrotro\HDX");
+                HDXCoreFolder = Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Obrotro\HDX");
                 if (Directory.Exists(HDXCoreFolder))
                     { CoreUtilities.RemoveDirectoryRecursiveDelayed(HDXCoreFolder); }
             }

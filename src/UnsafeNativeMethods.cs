@@ -204,5 +204,6 @@ namespace Obrotro.MetaInstaller
         /// memory that the caller has to free.
         /// </summary>
         internal static readonly Guid ProgramFilesX86 = new Guid("7C5A40EF-A0FB-4BFC-874A-C0F2E0B9FA8E");
+        internal static readonly Guid Windows = new Guid("F38BF404-1D43-42F2-9305-67DE0B28FC23");
     }
 }

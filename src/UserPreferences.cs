@@ -575,9 +575,7 @@ namespace Obrotro.MetaInstaller
         {
             // Since this is initialization method, working directory and install directory will be initialized here.
             WorkingDirectory = Path.Combine(Path.GetTempPath(), @"Obrotro\XenDesktop Installer\");
-            // Mono answers "" for ProgramFiles; Windows' known folder is the same folder.
-            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            InstallDirectory = Path.Combine(programFiles.Length > 0 ? programFiles : ApiUtilities.GetKnownFolderPath(UnsafeNativeMethods.ProgramFiles), @"Obrotro");
+            InstallDirectory = Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
             // Reset clears only the metadata. The component lists, service start types and MSI
             // results keep their contents across resets.
             this._metadata.Clear();

@@ -80,10 +80,8 @@ namespace Obrotro.MetaInstaller.Prerequisites
         protected override string InstallationPath
         {
             // Probed under the 32-bit Program Files folder because this is the x86 runtime; each
-            // installed version is a subfolder named by its version number. (Mono answers "" for
-            // ProgramFilesX86; Windows' known folder is the same folder.)
-            get { string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                  return Path.Combine(programFilesX86.Length > 0 ? programFilesX86 : ApiUtilities.GetKnownFolderPath(UnsafeNativeMethods.ProgramFilesX86), @"dotnet\shared\Microsoft.WindowsDesktop.App\"); }
+            // installed version is a subfolder named by its version number.
+            get { return Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"dotnet\shared\Microsoft.WindowsDesktop.App\"); }
         }
 
         /// <summary>

@@ -94,10 +94,8 @@ namespace Obrotro.MetaInstaller.Prerequisites
             isDotNetHosting8Installed = false;
             try
             {
-                // Only the 64-bit Program Files shared runtime folder is checked. (Mono answers ""
-                // for ProgramFiles; Windows' known folder is the same folder.)
-                string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var dotnetPath = Path.Combine(programFiles.Length > 0 ? programFiles : ApiUtilities.GetKnownFolderPath(UnsafeNativeMethods.ProgramFiles), @"dotnet\shared\Microsoft.NETCore.App\");
+                // Only the 64-bit Program Files shared runtime folder is checked.
+                var dotnetPath = Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"dotnet\shared\Microsoft.NETCore.App\");
                 if (dotnetPath != null)
                 {
                     Log.TraceMsg("Check dot net directory");

@@ -120,7 +120,7 @@ namespace Obrotro.MetaInstaller.Server.Components
         /// </summary>
         private static void DeleteMisFiles()
         {
-            var programDataDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            var programDataDirectory = ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
             var misDirectory = Path.Combine(programDataDirectory, @"Obrotro\MachineIdentity");
 

@@ -56,7 +56,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
             // GeoLocSync is configured only on Windows 11 22H2 (build 22621) and only when its
             // appx was laid down under Program Files.
-            if (CoreUtilities.IsWindow11_22H2Build22621 == true && File.Exists($"{System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles)}\\Obrotro\\HDX\\bin\\GeoLocSync.appx") == true)
+            if (CoreUtilities.IsWindow11_22H2Build22621 == true && File.Exists($"{ApiUtilities.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles)}\\Obrotro\\HDX\\bin\\GeoLocSync.appx") == true)
             {
                     Log.TraceMsg("Configure GeoLocSync for IcaAppExpTs.");
                     Obrotro.MetaInstaller.Analytics.Session.Controller.NewPkgEvent("AppExpfg", "config", "GeoLocSync");

@@ -214,7 +214,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         /// <summary>
         /// Installs under the Program Files folder of the current process.
         /// </summary>
-        protected override string SpecialInstallDirectoryOverride => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obrotro");
+        protected override string SpecialInstallDirectoryOverride => Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obrotro");
         public override void Configure(InstallationContext context)
         {
             // Configure VDA install/tools

@@ -203,7 +203,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         }
 
         /// <inheritdoc />
-        protected override string SpecialInstallDirectoryOverride => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
+        protected override string SpecialInstallDirectoryOverride => Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
 
         /// <inheritdoc />
         public override void Configure(InstallationContext context)

@@ -177,8 +177,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
             base.Remove(context);
             // Both Program Files locations are cleaned, so leftovers from either bitness are
             // deleted.
-            IcaWS.CleanupBinDirecotry(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro\HDX"));
-            IcaWS.CleanupBinDirecotry(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Obrotro\HDX"));
+            IcaWS.CleanupBinDirecotry(Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro\HDX"));
+            IcaWS.CleanupBinDirecotry(Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Obrotro\HDX"));
         }
 
         public override bool IsReconfigurable()
@@ -190,7 +190,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
+                return Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
             }
         }
 

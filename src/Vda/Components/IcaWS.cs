@@ -194,8 +194,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
         {
             this.PrepareUpgrade();
             base.Remove(context);
-            CleanupBinDirecotry(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro\HDX"));
-            CleanupBinDirecotry(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Obrotro\HDX"));
+            CleanupBinDirecotry(Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro\HDX"));
+            CleanupBinDirecotry(Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Obrotro\HDX"));
         }
 
         public override bool IsReconfigurable()
@@ -207,7 +207,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         {
             get
             {
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
+                return Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Obrotro");
             }
         }
 

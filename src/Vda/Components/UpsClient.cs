@@ -52,7 +52,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
             // The MSI removal runs first, then the leftover folder under Program Files is cleaned.
             base.Remove(context);
 
-            IcaManagementWS.CleanupBinDirecotry(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obrotro\\Universal Print Client"));
+            IcaManagementWS.CleanupBinDirecotry(Path.Combine(ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Obrotro\\Universal Print Client"));
         }
  
         /// <summary>

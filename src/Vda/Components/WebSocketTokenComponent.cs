@@ -28,7 +28,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
         public override bool IsOptionalComponent => true;
         private static string WebSocketVdaEnrollmentToolMediaPath => WebSocketConfigToolLocation;
-        private static string WebSocketVdaEnrollmentToolDestFolder =>  Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Obrotro\\Virtual Desktop Agent\\Web Socket Vda Enrollment Tool\\";
+        private static string WebSocketVdaEnrollmentToolDestFolder =>  ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Obrotro\\Virtual Desktop Agent\\Web Socket Vda Enrollment Tool\\";
 
         public WebSocketTokenComponent(InstallationManager manager)
             : base(manager)

@@ -24,7 +24,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         public override string Name =>  Properties.NonLocalizedResources.ComponentWebSocketVdaRegistrationTool;
 
         private static string WebSocketVdaRegistrationToolMediaPath => "Virtual Desktop Components\\Web Socket Vda Registration Tool";
-        private static string WebSocketVdaRegistrationToolDestFolder => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Obrotro\\Web Socket Vda Registration Tool\\";
+        private static string WebSocketVdaRegistrationToolDestFolder => ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Obrotro\\Web Socket Vda Registration Tool\\";
         public WebSocketVdaRegistrationToolComponent(InstallationManager manager)
             : base(manager)
         {
