@@ -60,6 +60,10 @@ namespace Obrotro.MetaInstaller.Server.Components
 
 		private static string StoreFrontManagementInstalledPath => GetInstallDirectory(StoreFrontManagementRegKey, InstallDirKeyName);
 
+        // The system drive's root (C:\); where the runtime answers no system folder (Mono off
+        // Windows), the folder holding Windows' known folder.
+        private static string DefaultLogDrive => Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : Path.GetDirectoryName(ApiUtilities.GetFolderPath(Environment.SpecialFolder.Windows)) + Path.DirectorySeparatorChar;
+
         #region constructor
         public StoreFrontComponent(InstallationManager manager)
             : base(manager)
@@ -250,7 +254,7 @@ namespace Obrotro.MetaInstaller.Server.Components
             parms.Append("-silent ");
             // Log lives under the system drive's Windows\Temp\StoreFront, e.g.
             // C:\Windows\Temp\StoreFront\Obrotro-DeliveryServicesSetupConsole-2020-01-05-9-07-03.txt.
-            string defaultLogDrive = Path.GetPathRoot(Environment.SystemDirectory);
+            string defaultLogDrive = DefaultLogDrive;
             string logPath = defaultLogDrive + DefaultLogFilePath;
             string logFile = DefaultLogFilePrefix + DateTime.Now.ToString("yyyy-MM-dd-H-mm-ss", CultureInfo.InvariantCulture) + ".txt";
             string storefrontLogFile = Path.Combine(logPath, logFile);
@@ -342,7 +346,7 @@ namespace Obrotro.MetaInstaller.Server.Components
                 parms.Append("\"");
             }
 
-            string defaultLogDrive = Path.GetPathRoot(Environment.SystemDirectory);
+            string defaultLogDrive = DefaultLogDrive;
             string logPath = defaultLogDrive + DefaultLogFilePath;
             string logFile = DefaultLogFilePrefix + DateTime.Now.ToString("yyyy-MM-dd-H-mm-ss", CultureInfo.InvariantCulture) + ".txt";
             string storefrontLogFile = Path.Combine(logPath, logFile);

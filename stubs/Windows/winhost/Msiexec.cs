@@ -540,6 +540,15 @@ namespace Obrotro.WindowsStandIn
                         "# exits with the package's ToolExit (see stubs/Windows/README.md).\n" +
                         "exec winhost tool '" + productCode + "' \"$0\" \"$@\"\n");
                 }
+                else if (kind == "uninstaller")
+                {
+                    State.WriteScript(path,
+                        "#!/bin/sh\n" +
+                        "# Stand-in for " + Path.GetFileName(windowsPath) + ", the uninstaller that the stand-in package \"" + package.Get("ProductName") + "\"\n" +
+                        "# (" + productCode + ") installed: whatever its arguments, it removes that product through\n" +
+                        "# Windows Installer (see stubs/Windows/README.md).\n" +
+                        "exec msiexec /x '" + productCode + "' /qn\n");
+                }
                 else
                 {
                     File.WriteAllText(path, f.Length > 2 ? Format(f[2], props) : "");
