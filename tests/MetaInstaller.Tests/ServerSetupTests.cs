@@ -10,6 +10,8 @@ namespace Obrotro.MetaInstaller.Tests
     {
         private const string Groups = "LICENSESERVER,DESKTOPSTUDIO";
 
+        private const string StoreFrontUninstall = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{79FFED9F-5F4C-4BEC-B86E-6CD532CEC46D}";
+
         private static string Program(string media)
         {
             return Path.Combine(media, "x64", "XenDesktop Setup", "ServerSetup.exe");
@@ -98,6 +100,38 @@ namespace Obrotro.MetaInstaller.Tests
             Assert.Equal((int)InstallResult.Failed, run.ExitCode);
             Assert.Contains("MSI log analysis", windows.SetupLog);
             Assert.NotNull(windows.RegistryValue(@"HKLM\Software\Obrotro\MetaInstall", "FailedLogs"));
+        }
+
+        [Fact]
+        public void StoreFrontIsInstalledOnceThenRemovedThenRemovedWithAll()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia());
+
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "STOREFRONT").ExitCode);
+            Assert.NotNull(windows.RegistryValue(StoreFrontUninstall, "DisplayVersion"));
+            int commands = File.ReadAllText(Path.Combine(windows.State, "commands.log")).Length;
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "STOREFRONT").ExitCode);
+            Assert.DoesNotContain("storefront.msi", File.ReadAllText(Path.Combine(windows.State, "commands.log")).Substring(commands));
+
+            Assert.Equal(0, windows.Setup(setup, "/remove", "/components", "STOREFRONT", "/quiet", "/disableoscheck").ExitCode);
+            Assert.Null(windows.RegistryValue(StoreFrontUninstall, "DisplayVersion"));
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "STOREFRONT").ExitCode);
+            Assert.Equal(0, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
+            Assert.Null(windows.RegistryValue(StoreFrontUninstall, "DisplayVersion"));
+            Assert.DoesNotContain("Obrotro StoreFront", windows.InstalledProducts());
+        }
+
+        [Fact]
+        public void FailingStoreFrontInstallerEndsTheRunWithTheReasonOfItsErrorFile()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia("--fail", "StoreFrontComponent=1603"));
+
+            ProcessResult run = windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "STOREFRONT");
+
+            Assert.Equal((int)InstallResult.Failed, run.ExitCode);
+            Assert.Contains("Recording installation failure. StoreFront could not be installed: the stand-in installer was told to fail (1603).", windows.SetupLog);
         }
 
         [Fact]

@@ -78,8 +78,35 @@ namespace Obrotro.MetaInstaller.Tests
             string[] products = windows.InstalledProducts();
             Assert.DoesNotContain("Obrotro Broker Agent", products);
             Assert.DoesNotContain("Obrotro ICA Management (workstation)", products);
+            Assert.DoesNotContain("Obrotro Machine Identity Service", products);
             // The plug-in group is ignored on uninstall.
             Assert.Contains("Obrotro Workspace App", products);
+        }
+
+        [Fact]
+        public void RemoveAllWithCwaAlsoRemovesTheWorkspaceApp()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            string setup = Program(windows.MakeMedia());
+            Assert.Equal(0, windows.Setup(setup, Args("/components", "VDA,PLUGINS")).ExitCode);
+
+            ProcessResult run = windows.Setup(setup, "/removeallwithcwa", "/quiet", "/disableoscheck");
+
+            Assert.Equal((int)InstallResult.Success, run.ExitCode);
+            Assert.DoesNotContain(windows.InstalledProducts(), p => p.StartsWith("Obrotro ", System.StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void WebSocketTokenCopiesTheEnrollmentToolUnderProgramFilesAndRunsIt()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+
+            ProcessResult run = windows.Setup(Program(windows.MakeMedia()), Args("/components", "VDA", "/WEBSOCKETTOKEN", "ABC123"));
+
+            Assert.Equal((int)InstallResult.Success, run.ExitCode);
+            Assert.True(File.Exists(Path.Combine(windows.State, "C", "Program Files", "Obrotro", "Virtual Desktop Agent", "Web Socket Vda Enrollment Tool", "EnrollMachine.exe")));
+            Assert.Matches(@"WebSocketVdaEnrollmentTool/EnrollMachine\.exe\|-websocket_token_internal", File.ReadAllText(Path.Combine(windows.State, "tools.log")));
+            Assert.DoesNotContain("ABC123", windows.SetupLog);
         }
 
         [Fact]

@@ -50,6 +50,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
         public override void Remove(InstallationContext context)
         {
             bool removeSccmSubkey = false;
+            // Deleted before the key is opened here: a runtime may take a second handle's close
+            // as the key's deletion (Mono), which the open handle would then report.
+            RegistryUtilities.DeleteRegValue(SccmRegKey, SccmRegValue);
             using (var sccmKey = Registry.LocalMachine.OpenSubKey(SccmRegKey, true))
             {
                 if (sccmKey == null)
@@ -59,7 +62,6 @@ namespace Obrotro.MetaInstaller.Vda.Components
                     // too.
                     return;
                 }
-                RegistryUtilities.DeleteRegValue(SccmRegKey, SccmRegValue);
 
                 var values = sccmKey?.GetValueNames();
                 var subKeys = sccmKey?.GetSubKeyNames();
