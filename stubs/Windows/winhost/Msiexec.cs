@@ -229,8 +229,9 @@ namespace Obrotro.WindowsStandIn
         /// <summary>
         /// The properties of an installation: the standard ones, the package's defaults
         /// (Property=, Directory=), the summary properties, then the command line's. Directory
-        /// properties end with a backslash and are full paths (a relative one is taken from the
-        /// current folder).
+        /// properties end with a backslash and are full paths, resolved as Windows Installer resolves
+        /// them: a drive one is the folder on this Windows's drive ("C:\Apps" is <state>/C/Apps), what
+        /// is written and recorded; a relative one is taken from the current folder.
         /// </summary>
         private static Dictionary<string, string> BuildProperties(List<KeyValuePair<string, string>> package, List<KeyValuePair<string, string>> commandLine)
         {
@@ -278,7 +279,11 @@ namespace Obrotro.WindowsStandIn
                 }
 
                 value = Format(value, props);
-                if (!Path.IsPathRooted(value.Replace('\\', '/')) && !(value.Length > 1 && value[1] == ':'))
+                if (value.Length > 1 && value[1] == ':')
+                {
+                    value = State.HostPath(value).TrimEnd('/');
+                }
+                else if (!Path.IsPathRooted(value.Replace('\\', '/')))
                 {
                     value = Path.Combine(Directory.GetCurrentDirectory(), value);
                 }
