@@ -114,5 +114,19 @@ namespace Obrotro.MetaInstaller.Tests
 
             Assert.Equal((int)InstallResult.FailedMedia, run.ExitCode);
         }
+
+        [Fact]
+        public void InstallDirOnDriveCInstallsThereAndRunsTheConfigurationToolFromThere()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia());
+            string folder = Path.Combine(windows.State, "C", "OBROTRO", "LS");
+
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "LICENSESERVER", "/INSTALLDIR", "C:/Obrotro/LS").ExitCode);
+            Assert.True(File.Exists(Path.Combine(folder, "Licensing", "LS", "resource", "Licensing.Configuration.tool.exe")));
+            Assert.Contains("|" + folder + "/Licensing/LS/resource/Licensing.Configuration.tool.exe|", File.ReadAllText(Path.Combine(windows.State, "tools.log")));
+
+            Assert.Equal(0, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
+        }
     }
 }
