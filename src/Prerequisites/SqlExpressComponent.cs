@@ -616,8 +616,6 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 }
                 catch (ManagementException) { }
                 catch (COMException) { }
-                // A runtime without WMI (Mono) has no SQL Server namespace to find either.
-                catch (NotImplementedException) { }
                 catch (DuplicateNameException e)
                 {
                     // since namespaces for WMI are hardcoded on this class, we don't expect to get this exception

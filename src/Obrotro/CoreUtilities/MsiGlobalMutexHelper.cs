@@ -197,10 +197,9 @@ namespace Obrotro.CoreUtilities
                 }
                 return sb.ToString();
             }
-            catch (Exception e) when (e is ManagementException || e is NotImplementedException)
+            catch (ManagementException e)
             {
-                // Only ManagementException, and the NotImplementedException of a runtime without
-                // WMI (Mono), are caught; other WMI failures propagate to the caller.
+                // Only ManagementException is caught; other WMI failures propagate to the caller.
                 Log.TraceErr("Failed to get commandline of msi exec. {0}", e.Message);
                 return String.Empty;
             }
