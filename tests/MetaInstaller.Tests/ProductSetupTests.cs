@@ -22,15 +22,14 @@ namespace Obrotro.MetaInstaller.Tests
         /// PRODUCT, its Add/Remove Programs entry) written; /removeall takes them away again. The
         /// remote PC agent is a VDA on a workstation and keeps the VDA's keys
         /// (RemotePCMetaInstallerComponent).
-        /// Secure private access needs SQL Server Express, which the program detects through WMI:
-        /// Mono has no WMI, so the run installs everything, then cannot find SQL Server Express and
-        /// ends UserCanceled (5) (see stubs/Windows/README.md).
+        /// Secure private access needs SQL Server Express, which the program installs and then finds
+        /// through WMI (the stand-in of stubs/System.Management).
         /// </summary>
         [Theory]
         [InlineData("PrintServerSetup.exe", "PRINTSERVER", "server2022", "Obrotro Universal Print Server", "Obrotro Universal Print Server", 0)]
         [InlineData("UserCredentialSetup.exe", "USERCREDENTIALSERVICE", "server2022", "Obrotro User Credential Service", "Obrotro User Credential Service", 0)]
         [InlineData("RemotePCSetup.exe", "REMOTEPC", "win11", "Obrotro Virtual Desktop Agent", "Obrotro ICA Management (workstation)|Obrotro Broker Agent", 0)]
-        [InlineData("SPASetup.exe", "SecurePrivateAccess", "server2022", "Secure Private Access", "Obrotro Secure Private Access Runtime|Obrotro Secure Private Access Admin|Obrotro Secure Private Access Admin UI", 5)]
+        [InlineData("SPASetup.exe", "SecurePrivateAccess", "server2022", "Secure Private Access", "Obrotro Secure Private Access Runtime|Obrotro Secure Private Access Admin|Obrotro Secure Private Access Admin UI", 0)]
         [InlineData("SSPRSetup.exe", "SSPR", "server2022", "Obrotro Self Service Password Reset", "Obrotro Self-Service Password Reset", 0)]
         [InlineData("SRSetup.exe", "SRSERVER,SRPLAYER", "server2022", "Obrotro Session Recording", "Obrotro Session Recording Administration|Obrotro Session Recording Web Player|Obrotro Session Recording Player", 0)]
         [InlineData("ConnectorSetup.exe", "CONNECTORSERVICE", "server2022", "Obrotro Connector Service", "Obrotro Connector Proxy|Obrotro Broker Service", 0)]

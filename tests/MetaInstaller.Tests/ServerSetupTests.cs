@@ -64,6 +64,23 @@ namespace Obrotro.MetaInstaller.Tests
         }
 
         [Fact]
+        public void ControllerInstallsSqlServerExpressOnceThenIsRemoved()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia());
+
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "CONTROLLER").ExitCode);
+            string commands = File.ReadAllText(Path.Combine(windows.State, "commands.log"));
+            Assert.Contains("SQLExpress/setup.exe", commands);
+
+            // The second run finds SQL Server Express (through WMI) and does not install it again.
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "CONTROLLER").ExitCode);
+            Assert.DoesNotContain("SQLExpress/setup.exe", File.ReadAllText(Path.Combine(windows.State, "commands.log")).Substring(commands.Length));
+
+            Assert.Equal(0, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
+        }
+
+        [Fact]
         public void NoPrereqsInstallsTheProductWithoutItsPrerequisites()
         {
             WindowsStandIn windows = new WindowsStandIn();

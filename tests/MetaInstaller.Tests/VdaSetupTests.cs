@@ -7,7 +7,8 @@ namespace Obrotro.MetaInstaller.Tests
 {
     /// <summary>
     /// The VDA setup program's jobs, run as a user runs them on the Windows stand-in (a
-    /// workstation release: the VDA group is then the single-session one).
+    /// workstation release: the VDA group is then the single-session one; a server release for the
+    /// multi-session one).
     /// </summary>
     public class VdaSetupTests
     {
@@ -66,6 +67,21 @@ namespace Obrotro.MetaInstaller.Tests
         }
 
         [Fact]
+        public void QuietInstallOfTheMultiSessionVdaEnablesRemoteDesktopThenRemovalOfAll()
+        {
+            WindowsStandIn windows = new WindowsStandIn("server2022");
+            string setup = Program(windows.MakeMedia());
+
+            Assert.Equal((int)InstallResult.Success, windows.Setup(setup, Args("/components", "VDA,PLUGINS")).ExitCode);
+            Assert.Contains("Obrotro ICA Management (multi-session)", windows.InstalledProducts());
+            // Remote Desktop connections are allowed (through WMI's Win32_TerminalServiceSetting).
+            Assert.Matches(@"REG_DWORD\s+0x0$", windows.RegistryValue(@"HKLM\System\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections"));
+
+            Assert.Equal((int)InstallResult.Success, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
+            Assert.DoesNotContain("Obrotro ICA Management (multi-session)", windows.InstalledProducts());
+        }
+
+        [Fact]
         public void RemoveAllRemovesTheVdaGroupAndLeavesThePlugins()
         {
             WindowsStandIn windows = new WindowsStandIn("win11");
@@ -92,10 +108,11 @@ namespace Obrotro.MetaInstaller.Tests
 
             Assert.Equal((int)InstallResult.Failed, run.ExitCode);
             Assert.Contains("The installation failed", run.Output);
-            // The start-error log, with the owner lookup (msiexec's command lines through WMI,
-            // which Mono does not have: the lookup's failure is logged instead).
+            // The start-error log, with the owner lookup: msiexec's command lines through WMI, none
+            // here (no msiexec runs), so the error entry it logs is empty; the lookup did not fail.
             Assert.Contains("MetaInstallerStartError:", windows.SetupLog);
-            Assert.Contains("Failed to get commandline of msi exec", windows.SetupLog);
+            Assert.Matches(new Regex(@"\$ERR\$ : MetaInstallerStartError:$", RegexOptions.Multiline), windows.SetupLog);
+            Assert.DoesNotContain("Failed to get commandline of msi exec", windows.SetupLog);
             Assert.False(File.Exists(Path.Combine(windows.State, "commands.log")) && Commands(windows).Contains("msiexec"));
         }
 
