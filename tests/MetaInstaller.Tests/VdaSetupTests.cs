@@ -79,6 +79,7 @@ namespace Obrotro.MetaInstaller.Tests
 
             Assert.Equal((int)InstallResult.Success, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
             Assert.DoesNotContain("Obrotro ICA Management (multi-session)", windows.InstalledProducts());
+            Assert.DoesNotContain("Obrotro Machine Identity Service", windows.InstalledProducts());
         }
 
         [Fact]
