@@ -63,14 +63,14 @@ namespace System.Management
                     break;
                 default:
                     Match sql = Regex.Match(ns, @"^root\\Microsoft\\SqlServer\\ComputerManagement(\d*)$", RegexOptions.IgnoreCase);
-                    List<KeyValuePair<string, string>> engines = sql.Success ? SqlEngines(sql.Groups[1].Value) : null;
+                    List<string> engines = sql.Success ? SqlEngines(sql.Groups[1].Value) : null;
                     if (engines == null || engines.Count == 0)
                     {
                         throw new ManagementException("Invalid namespace ");
                     }
                     if (name == "sqlserviceadvancedproperty")
                     {
-                        return engines.SelectMany(e => SqlServiceAdvancedProperties(e.Key, e.Value)).ToList();
+                        return engines.SelectMany(SqlServiceAdvancedProperties).ToList();
                     }
                     break;
             }
@@ -89,11 +89,7 @@ namespace System.Management
             using (RegistryKey version = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
             {
                 string edition = version?.GetValue("EditionID") as string ?? "";
-                return new ManagementObject(new[]
-                {
-                    Property("Caption", version?.GetValue("ProductName") as string),
-                    Property("OperatingSystemSKU", Skus.TryGetValue(edition, out uint sku) ? sku : 0u),  // 0: PRODUCT_UNDEFINED
-                });
+                return new ManagementObject(new[] { Property("OperatingSystemSKU", Skus.TryGetValue(edition, out uint sku) ? sku : 0u) });  // 0: PRODUCT_UNDEFINED
             }
         }
 
@@ -110,7 +106,7 @@ namespace System.Management
             {
                 string[] arguments = NulSeparated(Path.Combine(folder, "cmdline"));
                 int host = Array.FindIndex(arguments, a => Path.GetFileName(a) == "winhost.exe");
-                if (!uint.TryParse(Path.GetFileName(folder), out uint pid) || host < 0 || host + 1 >= arguments.Length)
+                if (host < 0 || host + 1 >= arguments.Length)
                 {
                     continue;
                 }
@@ -126,7 +122,7 @@ namespace System.Management
                 string program = arguments[host + 1];
                 string image = !WindowsPrograms.Contains(program) ? "winhost.exe" : program.EndsWith(".exe", StringComparison.Ordinal) ? program : program + ".exe";
                 string commandLine = string.Join(" ", arguments.Skip(host + 1).Select(a => a.Length == 0 || a.Any(char.IsWhiteSpace) ? "\"" + a + "\"" : a));
-                processes.Add(new ManagementObject(new[] { Property("Name", image), Property("ProcessId", pid), Property("CommandLine", commandLine) }));
+                processes.Add(new ManagementObject(new[] { Property("Name", image), Property("CommandLine", commandLine) }));
             }
 
             return processes;
@@ -204,14 +200,14 @@ namespace System.Management
         }
 
         /// <summary>
-        /// The database engines installed (Instance Names\SQL: instance name, instance id such as
+        /// The database engines installed (Instance Names\SQL: their instance ids, such as
         /// MSSQL15.SQLEXPRESS) of the major version a ComputerManagement namespace stands for (no
         /// number: SQL Server 2005, 9).
         /// </summary>
-        private static List<KeyValuePair<string, string>> SqlEngines(string namespaceVersion)
+        private static List<string> SqlEngines(string namespaceVersion)
         {
             int major = namespaceVersion.Length == 0 ? 9 : int.Parse(namespaceVersion, CultureInfo.InvariantCulture);
-            List<KeyValuePair<string, string>> engines = new List<KeyValuePair<string, string>>();
+            List<string> engines = new List<string>();
             using (RegistryKey names = Registry.LocalMachine.OpenSubKey(SqlServer + @"\Instance Names\SQL"))
             {
                 foreach (string instance in names?.GetValueNames() ?? new string[0])
@@ -220,7 +216,7 @@ namespace System.Management
                     Match version = Regex.Match(id, @"^MSSQL(\d*)");
                     if (version.Success && (version.Groups[1].Value.Length == 0 ? 9 : int.Parse(version.Groups[1].Value, CultureInfo.InvariantCulture)) == major)
                     {
-                        engines.Add(new KeyValuePair<string, string>(instance, id));
+                        engines.Add(id);
                     }
                 }
             }
@@ -229,22 +225,16 @@ namespace System.Management
         }
 
         /// <summary>
-        /// The advanced properties of an engine's service (SqlServiceType 1) that its Setup key
-        /// records: SKUNAME (Edition) and VERSION (Version).
+        /// The advanced property of an engine's service (SqlServiceType 1) that its Setup key
+        /// records: SKUNAME (Edition).
         /// </summary>
-        private static IEnumerable<ManagementObject> SqlServiceAdvancedProperties(string instance, string instanceId)
+        private static IEnumerable<ManagementObject> SqlServiceAdvancedProperties(string instanceId)
         {
-            string service = instance == "MSSQLSERVER" ? instance : "MSSQL$" + instance;
             using (RegistryKey setup = Registry.LocalMachine.OpenSubKey(SqlServer + @"\" + instanceId + @"\Setup"))
             {
-                return new[] { new[] { "SKUNAME", "Edition" }, new[] { "VERSION", "Version" } }
-                    .Where(p => setup?.GetValue(p[1]) is string)
-                    .Select(p => new ManagementObject(new[]
-                    {
-                        Property("ServiceName", service), Property("SqlServiceType", 1u), Property("PropertyName", p[0]),
-                        Property("PropertyStrValue", (string)setup.GetValue(p[1])), Property("PropertyValueType", 0u),  // 0: a string
-                    }))
-                    .ToList();
+                return setup?.GetValue("Edition") is string edition
+                    ? new[] { new ManagementObject(new[] { Property("SqlServiceType", 1u), Property("PropertyName", "SKUNAME"), Property("PropertyStrValue", edition) }) }
+                    : new ManagementObject[0];
             }
         }
     }
