@@ -10,6 +10,8 @@ namespace Obrotro.MetaInstaller.Tests
     {
         private const string Groups = "LICENSESERVER,DESKTOPSTUDIO";
 
+        private const string Arp = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Desktop Delivery Controller";
+
         private const string StoreFrontUninstall = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{79FFED9F-5F4C-4BEC-B86E-6CD532CEC46D}";
 
         private static string Program(string media)
@@ -50,7 +52,13 @@ namespace Obrotro.MetaInstaller.Tests
 
             Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", Groups).ExitCode);
             Assert.Contains("Licensing", windows.SetupLog);
-            Assert.NotNull(windows.RegistryValue(@"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Desktop Delivery Controller", "DisplayName"));
+            Assert.NotNull(windows.RegistryValue(Arp, "DisplayName"));
+            // The program carries the product's version (Version.props), which the entry and the log name.
+            Assert.EndsWith(" 7.41.0.100", windows.RegistryValue(Arp, "DisplayVersion"));
+            Assert.EndsWith(" 0x7", windows.RegistryValue(Arp, "VersionMajor"));
+            Assert.EndsWith(" 0x29", windows.RegistryValue(Arp, "VersionMinor"));
+            Assert.Contains("Application version 7.41.0.100", windows.SetupLog);
+            Assert.Contains("Product Version 7.41.0.100", windows.SetupLog);
             string[] installed = Directory.GetFiles(Path.Combine(windows.State, "msi", "products"));
 
             int commands = File.ReadAllText(Path.Combine(windows.State, "commands.log")).Length;
@@ -62,7 +70,7 @@ namespace Obrotro.MetaInstaller.Tests
             Assert.InRange(afterRemove.Length, 1, installed.Length - 1);
 
             Assert.Equal(0, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
-            Assert.Null(windows.RegistryValue(@"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Desktop Delivery Controller", "DisplayName"));
+            Assert.Null(windows.RegistryValue(Arp, "DisplayName"));
         }
 
         [Fact]

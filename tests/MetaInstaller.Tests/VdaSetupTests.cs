@@ -48,6 +48,11 @@ namespace Obrotro.MetaInstaller.Tests
             Assert.Contains("Obrotro Broker Agent", products);
             Assert.Contains("Obrotro ICA Management (workstation)", products);
             Assert.DoesNotContain("Obrotro Workspace App", products);
+            // The program carries the product's version; the version repository takes its major and minor.
+            Assert.EndsWith(" 7.41.0.100", windows.RegistryValue(@"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Obrotro Virtual Desktop Agent", "DisplayVersion"));
+            Assert.EndsWith(" 7.41.0.0", windows.RegistryValue(@"HKLM\SOFTWARE\Obrotro\VersionRepository\Obrotro Virtual Desktop Agent", "ProductVersion"));
+            Assert.Contains("Application version 7.41.0.100", windows.SetupLog);
+            Assert.Contains("Product Version 7.41.0.100", windows.SetupLog);
             // Windows Update is disabled for the run and given back its start type (demand) after it.
             string commands = Commands(windows);
             Assert.True(commands.IndexOf("sc config wuauserv start= disabled") < commands.LastIndexOf("sc config wuauserv start= demand"));
