@@ -385,7 +385,7 @@ namespace Obrotro.MetaInstaller
                     // Program Files path. With C:\Program Files and C:\Program Files (x86),
                     // C:\Program Files\App becomes C:\Program Files (x86)\App, and a path already
                     // under the x86 folder is left alone.
-                    installationPath = installationPath.Replace(_programFilesFolder, _programFilesX86Folder);
+                    installationPath = _programFilesX86Folder + installationPath.Substring(_programFilesFolder.Length);
                 }
             }
             
