@@ -182,8 +182,8 @@ namespace Obrotro.MetaInstaller
 
                 int numberOfDatabase = 0;
                 // Counts only databases in the principal mirroring role. An unknown name makes
-                // DB_ID return NULL, which matches no row, so the count is 0 and the test still
-                // succeeds with no partner.
+                // DB_ID return NULL, which matches no row, so the count is 0 and no partner is
+                // read.
                 using (SqlCommand dbCommand = CreateDirectCommand("select count(*) as number from sys.database_mirroring where mirroring_role = 1 and database_id = DB_ID(@databaseName);", connection, null))
                 {
                     // A null name is sent as an empty string, which also matches no database.
@@ -203,9 +203,12 @@ namespace Obrotro.MetaInstaller
                     }
                 }
 
-                // Success means only that both queries ran; it does not require the database to
-                // exist.
-                testResult = true;
+                // Success requires the queries to run and the database to exist.
+                using (SqlCommand dbCommand = CreateDirectCommand("select case when DB_ID(@databaseName) is null then 0 else 1 end as number;", connection, null))
+                {
+                    dbCommand.Parameters.Add("@databaseName", SqlDbType.NVarChar, 128).Value = databaseName ?? string.Empty;
+                    testResult = GetFirstNumberFromReader(ExecuteReader(dbCommand)) == 1;
+                }
             }
             catch (Exception e)
             {
