@@ -1918,6 +1918,7 @@ $hostconnections= ( ls 'XDHyp:\Connections' )
                                             while (!done)
                                             {
                                                 currTask = CheckTaskAndUpdate(taskId, canceledCallback);
+                                                if (currTask == null) return allResults;
 
                                                 if (updateProgress != null)
                                                 {
@@ -1944,6 +1945,7 @@ $hostconnections= ( ls 'XDHyp:\Connections' )
                                         catch (Exception ex)
                                         {
                                             Log.TraceException(ex);
+                                            throw;
                                         }
 
                                         foreach (var testDef in envTests)
