@@ -160,8 +160,8 @@ namespace Obrotro.MetaInstaller
 
             ICollection<string> urls = EnumerateUrlReservations();
 
-            // The snapshot is taken once. The removals and reservations below enumerate the store
-            // again on their own and do not refresh it.
+            // The snapshot is taken again after each entry that changes the store. The removals and
+            // reservations below also enumerate the store again on their own.
             foreach (ComponentUrl componentUrl in inputUrls)
             {
                 // If the URL does not exists, proceed with reservation.
@@ -187,6 +187,8 @@ namespace Obrotro.MetaInstaller
                     {
                         ReserveUrl(componentUrl.SslUrl, sddl);
                     }
+
+                    urls = EnumerateUrlReservations();
                 }
             }
         }
