@@ -283,7 +283,7 @@ namespace Obrotro.MetaInstaller
                     continue;
 
                 InstallState depInstallState = depcomp.InstallationStatus(takeDependenciesIntoAccount);
-                if (InstallState.NotInstalled == depInstallState || InstallState.OldVersionInstalled == depInstallState)
+                if (InstallState.NotInstalled == depInstallState || InstallState.OldVersionInstalled == depInstallState || InstallState.PartiallyInstalled == depInstallState)
                     return InstallState.PartiallyInstalled;
             }
             return InstallState.Installed;
