@@ -307,13 +307,18 @@ namespace Obrotro.MetaInstaller
 		}
 
 		/// <summary>
-		/// LayoutRoot can be null here, and Path.Combine throws on a null argument.
+		/// Returns null when LayoutRoot is null.
 		/// </summary>
 		public static string DocumentationRoot
 		{
 			get
 			{
-				return Path.Combine(LayoutRoot, "Documentation\\" + LanguageSelector.GetName() + "\\");
+				string layoutRoot = LayoutRoot;
+				if (layoutRoot == null)
+				{
+					return null;
+				}
+				return Path.Combine(layoutRoot, "Documentation\\" + LanguageSelector.GetName() + "\\");
 			}
 		}
 
