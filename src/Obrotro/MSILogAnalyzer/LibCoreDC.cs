@@ -186,6 +186,7 @@ namespace Obrotro.MSILogAnalyzer
     /// This is the where the json definition is to be defined.
     /// The instance of this class should be immediately serializable via json.
     /// </summary>
+    [DataContract]
     public class DataBundle : LibCoreDC
     {
         /// <summary>
