@@ -99,10 +99,14 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 if (dotnetPath != null)
                 {
                     Log.TraceMsg("Check dot net directory");
-                    // Any runtime folder at or above 8.0.14 counts, whatever its major number. A
+                    // Any 8.x runtime folder at or above 8.0.14 counts. A
                     // folder name that does not parse as a Version throws, and that is caught
                     // below, leaving false.
-                    isDotNetHosting8Installed = (new DirectoryInfo(dotnetPath)).GetDirectories().Any(x => new Version(x.Name) >= new Version(DotNetHosting8Version));
+                    isDotNetHosting8Installed = (new DirectoryInfo(dotnetPath)).GetDirectories().Any(x =>
+                    {
+                        var folderVersion = new Version(x.Name);
+                        return folderVersion.Major == 8 && folderVersion >= new Version(DotNetHosting8Version);
+                    });
                 }
             }
             catch (Exception ex)

@@ -53,6 +53,21 @@ namespace Obrotro.MetaInstaller.Tests
             Assert.Null(windows.RegistryValue(Uninstall + product, "DisplayName"));
         }
 
+        /// <summary>
+        /// A .NET runtime of another major version does not stand for the .NET 8 hosting bundle
+        /// that Secure Private Access needs, so the bundle is still installed.
+        /// </summary>
+        [Fact]
+        public void RuntimeOfAnotherMajorVersionDoesNotStandForTheDotNet8HostingBundle()
+        {
+            WindowsStandIn windows = new WindowsStandIn();
+            string setup = Program(windows.MakeMedia(), "SPASetup.exe");
+            Directory.CreateDirectory(Path.Combine(windows.State, "C", "Program Files", "dotnet", "shared", "Microsoft.NETCore.App", "9.0.1"));
+
+            Assert.Equal(0, windows.Setup(setup, "/quiet", "/disableoscheck", "/components", "SecurePrivateAccess").ExitCode);
+            Assert.Contains("Microsoft .NET 8.0.14 Windows Server Hosting", windows.InstalledProducts());
+        }
+
         [Fact]
         public void WrongComponentNameEndsAsABadCommandLine()
         {
