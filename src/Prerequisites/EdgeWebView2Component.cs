@@ -118,46 +118,56 @@ namespace Obrotro.MetaInstaller.Prerequisites
             const int MaxEdgeWebViewInstallerRetries = 4;
             // Up to 4 retries with the delay doubling from 30 s. Each try checks AlreadyInstalled
             // again, so an install that finished during a failed try ends as "preinstalled".
-            CoreUtilities.RetryWithExponentialBackoff(
-            action: () =>
+            try
             {
-                Log.TraceMsg("Component: " + nameof(EdgeWebView2Component) + "; AlreadyInstalled: {0} ; AVersionInstalled: {1}", AlreadyInstalled, AVersionIsInstalled);
-                if (!AlreadyInstalled)
+                CoreUtilities.RetryWithExponentialBackoff(
+                action: () =>
                 {
-                    int result = prqEvent.ReturnCode = CoreUtilities.RunProcessSync(exeFile, parameters.ToString());
-
-                    switch (result)
+                    Log.TraceMsg("Component: " + nameof(EdgeWebView2Component) + "; AlreadyInstalled: {0} ; AVersionInstalled: {1}", AlreadyInstalled, AVersionIsInstalled);
+                    if (!AlreadyInstalled)
                     {
-                        case 0:
-                        case 3010:
-                        case 1641:
-                            prqEvent.Succeeded = true;
-                            prqEvent.ReturnMsg = "succeeded";
-                            // Returns the raw code, which may be 3010 or 1641, so the reboot check
-                            // after the retries can still see it.
-                            return;
+                        int result = prqEvent.ReturnCode = CoreUtilities.RunProcessSync(exeFile, parameters.ToString());
+
+                        switch (result)
+                        {
+                            case 0:
+                            case 3010:
+                            case 1641:
+                                prqEvent.Succeeded = true;
+                                prqEvent.ReturnMsg = "succeeded";
+                                // Returns the raw code, which may be 3010 or 1641, so the reboot check
+                                // after the retries can still see it.
+                                return;
+                        }
+
+                        string exeName = Path.GetFileName(exeFile);
+                        prqEvent.Succeeded = false;
+                        prqEvent.ReturnMsg = "failed:" + exeName;
+                        // Throwing marks this try as failed, so the backoff helper can run it again.
+                        throw new MetaInstallerException(string.Format(CultureInfo.CurrentCulture, Properties.Resources.ComponentInstallFailed, exeName, result), exeName, parameters.ToString(), result);
                     }
 
-                    string exeName = Path.GetFileName(exeFile);
-                    prqEvent.Succeeded = false;
-                    prqEvent.ReturnMsg = "failed:" + exeName;
-                    // Throwing marks this try as failed, so the backoff helper can run it again.
-                    throw new MetaInstallerException(string.Format(CultureInfo.CurrentCulture, Properties.Resources.ComponentInstallFailed, exeName, result), exeName, parameters.ToString(), result);
-                }
-
-                prqEvent.ReturnMsg = "preinstalled";
-                prqEvent.Succeeded = true;
-                // Resets the code so that a 3010 or 1641 left from an earlier try does not trigger
-                // a reboot once the component reports as installed.
-                prqEvent.ReturnCode = 0;
-                return;
-            },
-            maxRetries: MaxEdgeWebViewInstallerRetries,
-            initialDelay: TimeSpan.FromSeconds(30),
-            exponentialFactor: 2);
-
-            // Should always run this because there may be a system interruption during all the retries
-            CoreUtilities.RestoreSavedServiceStartTypeAndStart(InstallationEnvironment.UserPrefs.EdgeupdateServiceStartType);
+                    prqEvent.ReturnMsg = "preinstalled";
+                    prqEvent.Succeeded = true;
+                    // Resets the code so that a 3010 or 1641 left from an earlier try does not trigger
+                    // a reboot once the component reports as installed.
+                    prqEvent.ReturnCode = 0;
+                    return;
+                },
+                maxRetries: MaxEdgeWebViewInstallerRetries,
+                initialDelay: TimeSpan.FromSeconds(30),
+                exponentialFactor: 2);
+            }
+            catch
+            {
+                Session.Controller.ClosePkgEvent(prqEvent, prqEvent.ReturnCode, prqEvent.ReturnMsg, prqEvent.Succeeded);
+                throw;
+            }
+            finally
+            {
+                // Should always run this because there may be a system interruption during all the retries
+                CoreUtilities.RestoreSavedServiceStartTypeAndStart(InstallationEnvironment.UserPrefs.EdgeupdateServiceStartType);
+            }
 
             // Record a reboot event, regardless if the install succeeded on the first retry but requested a reboot, or fail then later succeeded.
             if (prqEvent.ReturnCode == 3010 ||
