@@ -159,7 +159,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
 
             try
             {
-                ManagementScope scope = new ManagementScope(@"\\root\cimv2\TerminalServices");
+                ManagementScope scope = new ManagementScope(@"\\.\root\cimv2\TerminalServices");
                 ManagementPath path = new ManagementPath("Win32_TerminalServiceSetting");
                 using (ManagementClass terminalServices = new ManagementClass(scope, path, null))
                 {
@@ -208,7 +208,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
 
             try
             {
-                ManagementScope scope = new ManagementScope(@"\\root\cimv2\TerminalServices");
+                ManagementScope scope = new ManagementScope(@"\\.\root\cimv2\TerminalServices");
                 ManagementPath path = new ManagementPath("Win32_TSGeneralSetting");
                 using (ManagementClass terminalService = new ManagementClass(scope, path, null))
                 {

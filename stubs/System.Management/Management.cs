@@ -12,19 +12,34 @@ using System.Text.RegularExpressions;
 namespace System.Management
 {
     /// <summary>
-    /// A WMI namespace of this machine: "root\cimv2", or with the machine in front
-    /// ("\\.\root\cimv2"); "\\root\cimv2" names the same namespace.
+    /// A WMI namespace: "root\cimv2", or with the machine in front ("\\.\root\cimv2"). Only this
+    /// machine ("." or its name) can be reached; "\\root\cimv2" names namespace cimv2 of a
+    /// machine called root.
     /// </summary>
     public class ManagementScope
     {
+        private readonly string machine;
+        private readonly string name;
+
         public ManagementScope(string path)
         {
             string[] parts = path.Replace('/', '\\').Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            bool machine = parts.Length > 0 && !string.Equals(parts[0], "root", StringComparison.OrdinalIgnoreCase);
-            Namespace = string.Join("\\", machine ? parts.Skip(1) : parts);
+            bool named = path.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal);
+            machine = named ? parts[0] : ".";
+            name = string.Join("\\", named ? parts.Skip(1) : parts);
         }
 
-        internal string Namespace { get; }
+        internal string Namespace
+        {
+            get
+            {
+                if (machine != "." && !string.Equals(machine, "localhost", StringComparison.OrdinalIgnoreCase) && !string.Equals(machine, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new Runtime.InteropServices.COMException("The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", unchecked((int)0x800706BA));
+                }
+                return name;
+            }
+        }
     }
 
     /// <summary>The path of a WMI class (its name).</summary>
