@@ -87,6 +87,22 @@ namespace Obrotro.MetaInstaller.Tests
             Assert.DoesNotContain("Obrotro Machine Identity Service", windows.InstalledProducts());
         }
 
+        /// <summary>
+        /// The Machine Identity Service's package is removed also where its configuration key,
+        /// which holds MasterImage, is gone.
+        /// </summary>
+        [Fact]
+        public void RemovalWithoutTheConfigurationKeyStillRemovesTheMachineIdentityService()
+        {
+            WindowsStandIn windows = new WindowsStandIn("server2022");
+            string setup = Program(windows.MakeMedia());
+            Assert.Equal(0, windows.Setup(setup, Args("/components", "VDA")).ExitCode);
+            Assert.Equal(0, windows.Run("reg", "delete", @"HKLM\SOFTWARE\Obrotro\Configuration", "/f").ExitCode);
+
+            Assert.Equal(0, windows.Setup(setup, "/removeall", "/quiet", "/disableoscheck").ExitCode);
+            Assert.DoesNotContain("Obrotro Machine Identity Service", windows.InstalledProducts());
+        }
+
         [Fact]
         public void RemoveAllRemovesTheVdaGroupAndLeavesThePlugins()
         {

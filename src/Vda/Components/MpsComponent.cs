@@ -58,8 +58,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 if (sccmKey == null)
                 {
                     Log.TraceMsg("Sccm Registry key: '{0}' does not exist.", SccmRegKey);
-                    // Without the configuration key nothing is removed, and base.Remove is skipped
-                    // too.
+                    // Without the configuration key there is no registry value to remove; the
+                    // package is still removed.
+                    base.Remove(context);
                     return;
                 }
 
