@@ -171,9 +171,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 }
                 if (!string.IsNullOrEmpty(InstallationEnvironment.UserPrefs.WemAgentCacheLocation))
                 {
-                    // The cache path is wrapped in single quotes so that a path containing spaces
+                    // The cache path is wrapped in double quotes so that a path containing spaces
                     // stays one argument.
-                    wemConfigCmdLine += (@" --agentcachelocation '" + InstallationEnvironment.UserPrefs.WemAgentCacheLocation + "'");
+                    wemConfigCmdLine += (@" --agentcachelocation """ + InstallationEnvironment.UserPrefs.WemAgentCacheLocation + "\"");
                 }
             }
 
