@@ -77,7 +77,6 @@ namespace Obrotro.MetaInstaller.Server.ComponentGroups
         public override void PrepareInstall()
         {
             base.PrepareInstall();
-            // CVADHELP-7036
             if (InstallationEnvironment.Upgrading)
             {
                 // Breather for registry synchronization to complete, so GPO machine principal tab is ready

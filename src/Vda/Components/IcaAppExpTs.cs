@@ -33,7 +33,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
             // simply checking the state changes user preferences.
             get
             {
-                //Bug #6147501 - Delivery Controller Setup will refuse to install over the HDX Domain Agent with no explanation
+                // Delivery Controller Setup will refuse to install over the HDX Domain Agent with no explanation
                 if (AVersionIsInstalled && !InstallationEnvironment.UserPrefs.IsHdxMsiUpgrade)
                 {
                     // The flag is set, and never cleared here, when a version is present and this

@@ -35,7 +35,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
         {
             get
             {
-                //Bug #6147501 - Delivery Controller Setup will refuse to install over the HDX Domain Agent with no explanation
+                // Delivery Controller Setup will refuse to install over the HDX Domain Agent with no explanation
                 if (AVersionIsInstalled && !InstallationEnvironment.UserPrefs.IsHdxMsiUpgrade)
                 {
                     // As in IcaAppExpTs, reading AlreadyInstalled can set this preference, so the
