@@ -585,13 +585,13 @@ namespace Obrotro.MetaInstaller
             {
                 using (var poshRuntime = new PoshRuntime())
                 {
-                    string script11 = @"Add-PSSnapin -Name Obrotro.EnvTest.Admin.V* 
+                    string sqlVersionScript = @"Add-PSSnapin -Name Obrotro.EnvTest.Admin.V* 
 $db=Get-BrokerDbConnection 
  $res = Test-BrokerDbConnection -DBConnection $db 
  $sqlV= $res.ExtraInfo['Server.Version'] 
 $sqlV 
 return $sqlV"; // Test-BrokerDbConnection gives both the ProductName and the product version, take the version
-                    IList<PSObject> result = poshRuntime.ExecuteScript(script11);
+                    IList<PSObject> result = poshRuntime.ExecuteScript(sqlVersionScript);
 
                     // Any non-terminating PowerShell error that has an error id aborts the check,
                     // even if a version was also returned.
@@ -714,18 +714,18 @@ return $sqlV"; // Test-BrokerDbConnection gives both the ProductName and the pro
             {
                 Log.TraceMsg("Checking enabled features for Public Cloud Provider configuration");
                 MetaInstallerComponent baseComponent = new InstallationManager(ProductName.Server).GetComponent<MetaInstallerComponent>();
-                string script17 = "";
+                string featureScript = "";
 
                 if (baseComponent.InstalledProductVersion.Version.CompareTo(ProductVersion.Titan.Version) >= 0)
                 {
-                    script17 = @"Add-PSSnapin -Name Obrotro.Configuration.Admin.V* 
+                    featureScript = @"Add-PSSnapin -Name Obrotro.Configuration.Admin.V* 
 [string]$featureTable = Get-ConfigEnabledFeature | Where-Object { $_ -eq '" + cloudProviderFeature + @"' }
 return $featureTable";
                     Log.TraceMsg("Checking Config Enabled Feature {0}", cloudProviderFeature);
                 }
                 else
                 {
-                    script17 = @"Add-PSSnapin -Name Obrotro.Configuration.Admin.V* 
+                    featureScript = @"Add-PSSnapin -Name Obrotro.Configuration.Admin.V* 
 [string]$featureTable = Export-ConfigFeatureTable 
  return $featureTable";
                     Log.TraceMsg("Checking Feature Table for feature {0}", cloudProviderFeature);
@@ -733,7 +733,7 @@ return $featureTable";
 
                 using (var poshRuntime = new PoshRuntime())
                 {
-                    IList<PSObject> result = poshRuntime.ExecuteScript(script17);
+                    IList<PSObject> result = poshRuntime.ExecuteScript(featureScript);
 
                     if (poshRuntime.NonTerminatingErrors.Any(x => x.FullyQualifiedErrorId.Length > 0))
                     {
@@ -903,13 +903,13 @@ return $featureTable";
                     
                     using (var poshRuntime = new PoshRuntime())
                     {
-                        string script2 = @"Add-PSSnapin -Name Obrotro.Host.Admin.V* 
+                        string hostConnectionsScript = @"Add-PSSnapin -Name Obrotro.Host.Admin.V* 
 $hostconnections= ( ls 'XDHyp:\Connections' )
  return $hostconnections";
 
                         Log.TraceMsg("Checking for host connections");
                         List<PSObject> hostConnections =
-                            poshRuntime.ExecuteScript(script2).ToList();
+                            poshRuntime.ExecuteScript(hostConnectionsScript).ToList();
 
                         if (poshRuntime.NonTerminatingErrors.Any(x => x.FullyQualifiedErrorId.Length > 0))
                         {
@@ -1878,8 +1878,8 @@ $hostconnections= ( ls 'XDHyp:\Connections' )
 
                                 using (var poshRuntime = new PoshRuntime())
                                 {
-                                    string firstScript11 = "";
-                                    string secondScript11 = "$envTestTask = @(";
+                                    string testDefinitionsScript = "";
+                                    string startTaskScript = "$envTestTask = @(";
 
                                     // For example, two tests produce
                                     // "$testDef0=New-EnvTestDiscoveryTargetDefinition -TestId
@@ -1890,17 +1890,17 @@ $hostconnections= ( ls 'XDHyp:\Connections' )
                                     for (int i = 0; i < envTests.Count; i++)
                                     {
                                         // create a test definition object of each test we want to run
-                                        firstScript11 += "$testDef" + (i).ToString(CultureInfo.CurrentCulture) + @"=New-EnvTestDiscoveryTargetDefinition -TestId " + envTests[i].TestId + ";";
+                                        testDefinitionsScript += "$testDef" + (i).ToString(CultureInfo.CurrentCulture) + @"=New-EnvTestDiscoveryTargetDefinition -TestId " + envTests[i].TestId + ";";
                                         // tell the start environment test piece to run each of our tests
-                                        secondScript11 +=
+                                        startTaskScript +=
                                                     "$testDef" + (i).ToString(CultureInfo.CurrentCulture) + ",";
                                     }
                                     //remove the last "," character
-                                    secondScript11 = secondScript11.Substring(0, secondScript11.Length - 1);
+                                    startTaskScript = startTaskScript.Substring(0, startTaskScript.Length - 1);
 
-                                    secondScript11 += " ) | Start-EnvTestTask -RunAsynchronously; $envTestTask";
+                                    startTaskScript += " ) | Start-EnvTestTask -RunAsynchronously; $envTestTask";
 
-                                    IList<PSObject> result = poshRuntime.ExecuteScript(CreateEnvTestScript(firstScript11 + ";" + secondScript11));
+                                    IList<PSObject> result = poshRuntime.ExecuteScript(CreateEnvTestScript(testDefinitionsScript + ";" + startTaskScript));
 
                                     var propertyInfoCollection =
                                         result?.Select(x => x.Properties).ToList();
