@@ -88,23 +88,23 @@ namespace Obrotro.MetaInstaller
             {
                 // Each child of the root is one entry; when a name repeats in an entry, the last
                 // value wins.
-                XmlNodeList pathSocket = results[i].ChildNodes;
+                XmlNodeList entryFields = results[i].ChildNodes;
                 string fullyQualifiedName = "";
                 string x86PathName = "";
                 string x64PathName = "";
-                for (int j = 0; j < pathSocket.Count; ++j)
+                for (int j = 0; j < entryFields.Count; ++j)
                 {
-                    if (0 == string.Compare(pathSocket[j].Name, FullyQualifiedName, StringComparison.Ordinal))
+                    if (0 == string.Compare(entryFields[j].Name, FullyQualifiedName, StringComparison.Ordinal))
                     {
-                        fullyQualifiedName = pathSocket[j].InnerText.Trim();
+                        fullyQualifiedName = entryFields[j].InnerText.Trim();
                     }
-                    if (0 == string.Compare(pathSocket[j].Name, X86Path, StringComparison.Ordinal))
+                    if (0 == string.Compare(entryFields[j].Name, X86Path, StringComparison.Ordinal))
                     {
-                        x86PathName = pathSocket[j].InnerText.Trim();
+                        x86PathName = entryFields[j].InnerText.Trim();
                     }
-                    if (0 == string.Compare(pathSocket[j].Name, X64Path, StringComparison.Ordinal))
+                    if (0 == string.Compare(entryFields[j].Name, X64Path, StringComparison.Ordinal))
                     {
-                        x64PathName = pathSocket[j].InnerText.Trim();
+                        x64PathName = entryFields[j].InnerText.Trim();
                     }
                 }
 

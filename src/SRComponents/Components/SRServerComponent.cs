@@ -101,10 +101,10 @@ public sealed class SRServerComponent : MsiComponent
             }
             // The stored preference goes through Decrypt, and the returned text is passed as
             // AZUREPASSWORD. An empty result leaves the property out.
-            string encryptedPassword = CoreUtilities.Decrypt(InstallationEnvironment.UserPrefs.SRSQLPassword);
-            if (!string.IsNullOrEmpty(encryptedPassword))
+            string password = CoreUtilities.Decrypt(InstallationEnvironment.UserPrefs.SRSQLPassword);
+            if (!string.IsNullOrEmpty(password))
             {
-                msiParams.Append("AZUREPASSWORD", encryptedPassword);
+                msiParams.Append("AZUREPASSWORD", password);
             }
         }
         // Unlike the optional properties above, these two are always appended, with an empty value

@@ -120,9 +120,9 @@ namespace Obrotro.MetaInstaller.Server.Components
         /// </summary>
         private static void DeleteMisFiles()
         {
-            var programDataDirectory = ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            var programFilesDirectory = ApiUtilities.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-            var misDirectory = Path.Combine(programDataDirectory, @"Obrotro\MachineIdentity");
+            var misDirectory = Path.Combine(programFilesDirectory, @"Obrotro\MachineIdentity");
 
             // A failed delete is never thrown: access denied falls back to a delayed recursive
             // removal, and any other error is only logged.

@@ -582,11 +582,11 @@ namespace Obrotro.MetaInstaller.Server.Components
                     else if ((InstallationManager.DotNetInstalled) && (InstallationEnvironment.OSVersion == OS.WindowsServer2008R2))
                     {
                         // If OS is Windows Server 2008R2, ensure ASP.Net is registered
-                        string programFilesDir = Environment.GetEnvironmentVariable("windir", EnvironmentVariableTarget.Machine) + "\\Microsoft.NET\\Framework64\\v4.0.30319";
+                        string frameworkDir = Environment.GetEnvironmentVariable("windir", EnvironmentVariableTarget.Machine) + "\\Microsoft.NET\\Framework64\\v4.0.30319";
                         // Registers ASP.NET 4 with IIS, and only on Server 2008 R2. Its exit code
                         // is ignored. The flag is then cleared so the registration is not
                         // repeated.
-                        CoreUtilities.RunProcessSync(Path.Combine(programFilesDir, "aspnet_regiis.exe"), "-ir", true);
+                        CoreUtilities.RunProcessSync(Path.Combine(frameworkDir, "aspnet_regiis.exe"), "-ir", true);
                         InstallationManager.DotNetInstalled = false;
                     }
                 }
@@ -669,7 +669,7 @@ namespace Obrotro.MetaInstaller.Server.Components
         /// <param name="key">The key to read from</param>
         /// <param name="value">The value to read</param>
         /// <returns>True if the value is non-zero, false otherwise</returns>
-        private static bool BreakPoint(RegistryKey key, string value, int defaultValue)
+        private static bool IsFeatureValueSet(RegistryKey key, string value, int defaultValue)
         {
             // Values missing from the key fall back to the default. A value stored as a
             // non-integer registry type makes this cast throw InvalidCastException.
@@ -811,34 +811,34 @@ namespace Obrotro.MetaInstaller.Server.Components
                             Log.TraceMsg("OS with IIS 7 found");
                             // && short-circuits, so only the first feature found missing is
                             // logged. Every listed value must be non-zero.
-                            iisInstalled = BreakPoint(regKey, IisComponent.iis7WebServer, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7StaticContent, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7DefaultDocument, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7DirectoryBrowse, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7HttpRedirection, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7HttpErrors, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7AspNet, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7Asp, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7NetFxExtensibility, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7Cgi, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7IsapiExtensions, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7IsapiFilter, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7ServerSideInclude, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis8WebSocket, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7Logging, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7Tracing, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7CompressionDynamic, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7CompressionStatic, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7ManagementConsole, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7Metabase, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7Iis6WmiCompatibility, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7ProcessModel, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7NetFxEnvironment, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7WasConfigApi, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7BasicAuthentication, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7WindowsAuthentication, 0) && 
-                                           BreakPoint(regKey, IisComponent.iis7RequestFiltering, 0) &&
-                                           BreakPoint(regKey, IisComponent.iis7IPSecurity, 0);
+                            iisInstalled = IsFeatureValueSet(regKey, IisComponent.iis7WebServer, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7StaticContent, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7DefaultDocument, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7DirectoryBrowse, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7HttpRedirection, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7HttpErrors, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7AspNet, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7Asp, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7NetFxExtensibility, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7Cgi, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7IsapiExtensions, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7IsapiFilter, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7ServerSideInclude, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis8WebSocket, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7Logging, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7Tracing, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7CompressionDynamic, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7CompressionStatic, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7ManagementConsole, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7Metabase, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7Iis6WmiCompatibility, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7ProcessModel, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7NetFxEnvironment, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7WasConfigApi, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7BasicAuthentication, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7WindowsAuthentication, 0) && 
+                                           IsFeatureValueSet(regKey, IisComponent.iis7RequestFiltering, 0) &&
+                                           IsFeatureValueSet(regKey, IisComponent.iis7IPSecurity, 0);
                         }
                         else
                         {

@@ -197,7 +197,7 @@ namespace Obrotro.MetaInstaller.Server.Components
             Analytics.PkgEvent pkgEvent = Analytics.Session.Controller.NewPkgEvent("MSICfgLS", "config", GetType().Name);
             pkgEvent.Succeeded = false;
 
-            string imgtoolTool = string.Empty;
+            string configToolPath = string.Empty;
             var commandLineArgs = string.Empty;
             var configLSOnCommandLine = true;
             var errPort = 0;
@@ -207,12 +207,12 @@ namespace Obrotro.MetaInstaller.Server.Components
             {
                 // The tool path comes from the registry; if the key is missing the path stays
                 // empty and the check below throws.
-                imgtoolTool = Path.Combine((string)key.GetValue("PostConfigToolDir"), "Licensing.Configuration.tool.exe");
+                configToolPath = Path.Combine((string)key.GetValue("PostConfigToolDir"), "Licensing.Configuration.tool.exe");
             }
 
-            if (string.IsNullOrEmpty(imgtoolTool) || !File.Exists(imgtoolTool))
+            if (string.IsNullOrEmpty(configToolPath) || !File.Exists(configToolPath))
             {
-                Analytics.Session.Controller.ClosePkgEvent(pkgEvent, "failed path " + Path.GetFileName(imgtoolTool), false);
+                Analytics.Session.Controller.ClosePkgEvent(pkgEvent, "failed path " + Path.GetFileName(configToolPath), false);
                 throw new MetaInstallerException(
                     "Could not find License Server configuration tool",
                     "LicenseServerComponent",
@@ -272,7 +272,7 @@ namespace Obrotro.MetaInstaller.Server.Components
                 }
             }
 
-            int result = pkgEvent.ReturnCode = CoreUtilities.RunProcessSync(imgtoolTool, commandLineArgs);
+            int result = pkgEvent.ReturnCode = CoreUtilities.RunProcessSync(configToolPath, commandLineArgs);
 
             // 8 - 27000 port is in use, 9 - 7279 port is in use, 10 - 8082 port is in use, 11 - 8083 port is in use
             switch (result)

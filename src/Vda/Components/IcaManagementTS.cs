@@ -222,57 +222,57 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
             // Each port option is always passed explicitly as TRUE or FALSE, so a reconfigure can
             // turn a port off as well as on.
-            string where = "/ExecutionMode:configure ";
+            string configArgs = "/ExecutionMode:configure ";
             if (InstallationEnvironment.UserPrefs.ChangeFirewall)
             {
-                where += "/ENABLE_FIREWALL_PORT:TRUE ";
+                configArgs += "/ENABLE_FIREWALL_PORT:TRUE ";
             }
             else
             {
-                where += "/ENABLE_FIREWALL_PORT:FALSE ";
+                configArgs += "/ENABLE_FIREWALL_PORT:FALSE ";
             }
 
             if (InstallationEnvironment.UserPrefs.ConfigureUdpPorts)
             {
-                where += "/ENABLE_REAL_TIME_TRANSPORT:TRUE ";
+                configArgs += "/ENABLE_REAL_TIME_TRANSPORT:TRUE ";
             }
             else
             {
-                where += "/ENABLE_REAL_TIME_TRANSPORT:FALSE ";
+                configArgs += "/ENABLE_REAL_TIME_TRANSPORT:FALSE ";
             }
 
             if (InstallationEnvironment.UserPrefs.ConfigureHdxUdpPorts)
             {
-                where += "/ENABLE_HDX_UDP_PORT:TRUE ";
+                configArgs += "/ENABLE_HDX_UDP_PORT:TRUE ";
             }
             else
             {
-                where += "/ENABLE_HDX_UDP_PORT:FALSE ";
+                configArgs += "/ENABLE_HDX_UDP_PORT:FALSE ";
             }
 
             if (InstallationEnvironment.UserPrefs.ConfigureHdxTlsDtlsPorts)
             {
-                where += "/ENABLE_HDX_TLS_DTLS:TRUE ";
+                configArgs += "/ENABLE_HDX_TLS_DTLS:TRUE ";
             }
             else
             {
-                where += "/ENABLE_HDX_TLS_DTLS:FALSE ";
+                configArgs += "/ENABLE_HDX_TLS_DTLS:FALSE ";
             }
 
             if (InstallationEnvironment.UserPrefs.ConfigureScreenSharingPorts)
             {
-                where += "/ENABLE_SS_PORT:TRUE ";
+                configArgs += "/ENABLE_SS_PORT:TRUE ";
             }
             else
             {
-                where += "/ENABLE_SS_PORT:FALSE ";
+                configArgs += "/ENABLE_SS_PORT:FALSE ";
             }
 
-            where += "/AddAuthenticatedUsersToRemoteDesktopUserGroup:TRUE ";
+            configArgs += "/AddAuthenticatedUsersToRemoteDesktopUserGroup:TRUE ";
 
             // The external tools are configured only on first install; a reconfigure instead
             // records a lazy reboot.
-            ConfigUtilities.ExecuteIcaConfigurationTool(where, true);
+            ConfigUtilities.ExecuteIcaConfigurationTool(configArgs, true);
             switch (InstallationEnvironment.InstallationMode)
             {
                 case InstallMode.Install:
@@ -295,9 +295,9 @@ namespace Obrotro.MetaInstaller.Vda.Components
             // Do not run driver check during install iso installation
             if (!InstallationEnvironment.UserPrefs.SkipHdxDriverCheck)
             {
-                where = "/ExecutionMode:DriverCheck ";
+                configArgs = "/ExecutionMode:DriverCheck ";
                 // Skipped when SkipHdxDriverCheck is set.
-                ConfigUtilities.ExecuteIcaConfigurationTool(where, true);
+                ConfigUtilities.ExecuteIcaConfigurationTool(configArgs, true);
             }
 
             // do the rest of the configuration.

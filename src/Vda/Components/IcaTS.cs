@@ -360,10 +360,10 @@ namespace Obrotro.MetaInstaller.Vda.Components
             string msiPath = @"Virtual Desktop Components\TS\ObrotroHDXWMIProvider-x64.msi";
 
             // Check if it's installed
-            uint installedProductsCount = 0;
+            uint productIndex = 0;
             // Removal runs only when the enumeration returns a non-null result; the count is
             // passed in as 0 and is not read afterwards.
-            if (Msi.EnumRelatedProducts(upgradeCode, installedProductsCount) != null)
+            if (Msi.EnumRelatedProducts(upgradeCode, productIndex) != null)
             {
                 Log.TraceMsg("Removing product (ObrotroHDXWMIProvider-x64.msi) with upgrade code {0}", upgradeCode);
                 Msi.RemoveProductsWithUpgradeCode(context, upgradeCode, msiPath);
@@ -376,8 +376,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
             string msiPath = @"Virtual Desktop Components\TS\ObrotroHDXMediaStreamForFlash-ServerInstall-x64.msi";
 
             // Check if it's installed
-            uint installedProductsCount = 0;
-            if (Msi.EnumRelatedProducts(upgradeCode, installedProductsCount) != null)
+            uint productIndex = 0;
+            if (Msi.EnumRelatedProducts(upgradeCode, productIndex) != null)
             {
                 Log.TraceMsg("Removing product (ObrotroHDXMediaStreamForFlash-ServerInstall-x64.msi) with upgrade code {0}", upgradeCode);
                 Msi.RemoveProductsWithUpgradeCode(context, upgradeCode, msiPath);

@@ -126,8 +126,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 // The log argument is added only when a default log path exists, e.g. "
                 // -log:\"<path>EnrollMachine.log\"". The log path is concatenated directly, so it
                 // must already end with a separator.
-                string quote = string.IsNullOrEmpty(Log.DefaultLogPath) ? "" : @" -log:""" + Log.DefaultLogPath + @"EnrollMachine.log""";
-                string strSaveToken = "-websocket_token_internal " + quote;
+                string logArgument = string.IsNullOrEmpty(Log.DefaultLogPath) ? "" : @" -log:""" + Log.DefaultLogPath + @"EnrollMachine.log""";
+                string strSaveToken = "-websocket_token_internal " + logArgument;
 
                 int result = evt.ReturnCode = CoreUtilities.RunProcessSync(configTool,strSaveToken);
 

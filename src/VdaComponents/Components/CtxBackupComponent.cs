@@ -110,11 +110,11 @@ namespace Obrotro.MetaInstaller.VdaComponents.Components
 
             // The log option is added only when the user set a log path, yet it passes
             // Log.DefaultLogPath, not the user value.
-            string smoOptions = (string.IsNullOrEmpty(InstallationEnvironment.UserPrefs.LogPath) ? "" : " -log \"" + Log.DefaultLogPath + "\"");
+            string logOption = (string.IsNullOrEmpty(InstallationEnvironment.UserPrefs.LogPath) ? "" : " -log \"" + Log.DefaultLogPath + "\"");
             int exitCode;
             // One call checks status, enables restore, starts the needed service and takes the
             // backup; exitCode is only read when it returns false.
-            if (CoreUtilities.ExRestore(out exitCode, "-status -enable -startsvc -backup" + smoOptions, false))
+            if (CoreUtilities.ExRestore(out exitCode, "-status -enable -startsvc -backup" + logOption, false))
             {
                 /* backup created */
                 Log.TraceMsg(String.Format("<BACKUP> Created restore point for: {0}::{1}",
