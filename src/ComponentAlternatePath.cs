@@ -36,7 +36,7 @@ namespace Obrotro.MetaInstaller
             // Is it an empty element?
             bool emptyElem = reader.IsEmptyElement;
 
-            // (1) Move to and read the start of the element.
+            // Move to and read the start of the element.
             reader.ReadStartElement();
 
             // An empty element has no end tag to read, so return right after the start.
@@ -48,7 +48,7 @@ namespace Obrotro.MetaInstaller
             ComponentName = reader.ReadElementString("ComponentName");
             AlternatePath = reader.ReadElementString("AlternatePath");
 
-            // (4) Read the end of the element.
+            // Read the end of the element.
             reader.ReadEndElement();
         }
 

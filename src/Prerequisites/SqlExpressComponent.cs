@@ -428,7 +428,7 @@ namespace Obrotro.MetaInstaller.Prerequisites
             }
             var dirPath = Path.GetDirectoryName(pathToInstaller);
             var tempPath = string.Empty;
-            //CTX144239 - Installer.exe fails to upgrade on encrypted machine with XenDesktopSetup
+            // Installer.exe fails to upgrade on encrypted machine with XenDesktopSetup
             //Copy the files to local Temp folder, if sql installation is on sharePath.
             //This is only applicable for sql, so we are doing the copy in this component only.
             if (IsDotNet4Installed() && CoreUtilities.IsMetainstallerRunningFromNetwork())
@@ -518,7 +518,6 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 // This cache reset runs whether setup succeeded or failed, so AlreadyInstalled
                 // reflects the machine's state after the attempt.
                 _alreadyInstalled = null;
-                //CTX146385
                 //Clean up
                 if (!string.IsNullOrEmpty(tempPath))
                 {

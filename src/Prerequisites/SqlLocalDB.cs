@@ -88,7 +88,6 @@ namespace Obrotro.MetaInstaller.Prerequisites
         protected override void CalculateMsiParameters(MsiParameters msiParams)
         {
             base.CalculateMsiParameters(msiParams);
-            // CTX145907
             msiParams.Append("IACCEPTSQLLOCALDBLICENSETERMS", "YES");
         }
 
