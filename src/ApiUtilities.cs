@@ -149,7 +149,7 @@ namespace Obrotro.MetaInstaller
 
             // This failure throws before the try block because no session exists for RmEndSession
             // to close.
-            if (res != 0)
+            if (res != ERROR_SUCCESS)
             {
                 throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Failed to start RM session due to system error: {0}", res));
             }
@@ -159,7 +159,7 @@ namespace Obrotro.MetaInstaller
                 var resources = validModules.ToArray();
                 res = UnsafeNativeMethods.RmRegisterResources(handle, (uint)resources.Length, resources, 0, null, 0, null);
 
-                if (res != 0)
+                if (res != ERROR_SUCCESS)
                 {
                     if (res == ERROR_BAD_ARGUMENTS)
                     {
@@ -303,15 +303,14 @@ namespace Obrotro.MetaInstaller
                 uint res = UnsafeNativeMethods.SHGetKnownFolderPath(knownFolderId, 0, IntPtr.Zero, out pszPath);
                 int err = Marshal.GetLastWin32Error();
 
-                if (res == 0)
+                if (res == UnsafeNativeMethods.S_OK)
                 {
                     folderPath = Marshal.PtrToStringUni(pszPath);
                 }
                 else
                 {
-                    // 0x80070057 is E_INVALIDARG, which this method reports as an unknown or
-                    // inapplicable folder id.
-                    if (res == 0x80070057)
+                    // E_INVALIDARG is reported as an unknown or inapplicable folder id.
+                    if (res == UnsafeNativeMethods.E_INVALIDARG)
                     {
                         // Invalid argument error. i.e. no matching path was found for given Folder Id (Guid)
                         throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "The requested Guid ({0}) is either invalid or the requested folder is not applicable on this machine.", knownFolderId));
