@@ -198,8 +198,7 @@ namespace Obrotro.MetaInstaller
                     using (SqlCommand dbCommand = CreateDirectCommand("select mirroring_partner_instance from sys.database_mirroring where database_id = DB_ID(@databaseName);", connection, null))
                     {
                         dbCommand.Parameters.Add("@databaseName", SqlDbType.NVarChar, 128).Value = databaseName ?? string.Empty;
-                        SqlDataReader sqlReader = ExecuteReader(dbCommand);
-                        failoverPartner = GetFirstStringFromReader(sqlReader);
+                        failoverPartner = GetFirstStringFromReader(ExecuteReader(dbCommand));
                     }
                 }
 
@@ -263,8 +262,7 @@ namespace Obrotro.MetaInstaller
                     password.MakeReadOnly(); 
                     // The credential is passed apart from the connection string, so the password
                     // never appears in ConnectionString.
-                    SqlCredential credential = new SqlCredential(user, password);
-                    connection.Credential = credential;
+                    connection.Credential = new SqlCredential(user, password);
                     connection.Open();
                 }
                 else

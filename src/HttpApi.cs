@@ -223,14 +223,12 @@ namespace Obrotro.MetaInstaller
 
         static UInt32 HttpInitialize()
         {
-            uint result =  NativeMethods.HttpInitialize(NativeMethods.version, HttpInitializeConfig, IntPtr.Zero);
-            return result;
+            return NativeMethods.HttpInitialize(NativeMethods.version, HttpInitializeConfig, IntPtr.Zero);
         }
 
         static UInt32 HttpTerminate()
         {
-            uint result =  NativeMethods.HttpTerminate(HttpInitializeConfig, IntPtr.Zero);
-            return result;
+            return NativeMethods.HttpTerminate(HttpInitializeConfig, IntPtr.Zero);
         }
 
         /// <summary>
@@ -275,7 +273,7 @@ namespace Obrotro.MetaInstaller
                 {
                     Marshal.FreeCoTaskMem(outBufferPtr);
                     // Resized to exactly the length reported by the probe before querying again.
-                    outBufferPtr = Marshal.AllocCoTaskMem(Convert.ToInt32(bufferReturnLength));
+                    outBufferPtr = Marshal.AllocCoTaskMem(bufferReturnLength);
 
                     result = NativeMethods.HttpQueryServiceConfiguration(
                                                                     IntPtr.Zero,

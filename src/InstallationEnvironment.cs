@@ -687,15 +687,13 @@ namespace Obrotro.MetaInstaller
                 {
                     // Version 5 and 6 minors, together with the product type, pick the release.
                     // Major 10 is split by build number instead.
-                    int version = os.Version.Major;
-
-                    switch (version)
+                    switch (os.Version.Major)
                     {
                         case 5:
                             NativeMethods.OSVERSIONINFOEX osinfo = new NativeMethods.OSVERSIONINFOEX();
 							osinfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(NativeMethods.OSVERSIONINFOEX));
 
-                            switch ((int)os.Version.Minor)
+                            switch (os.Version.Minor)
                             {
                                 case 0:
                                     // When GetVersionEx fails, osVersion stays Unknown for this
@@ -743,7 +741,7 @@ namespace Obrotro.MetaInstaller
                             NativeMethods.OSVERSIONINFOEX osinfo2 = new NativeMethods.OSVERSIONINFOEX();
                             osinfo2.dwOSVersionInfoSize = Marshal.SizeOf(typeof(NativeMethods.OSVERSIONINFOEX));
 
-                            switch ((int)os.Version.Minor)
+                            switch (os.Version.Minor)
                             {
                                 case 0:
                                     if (NativeMethods.GetVersionEx(ref osinfo2))
@@ -805,7 +803,7 @@ namespace Obrotro.MetaInstaller
                             NativeMethods.OSVERSIONINFOEX osinfo3 = new NativeMethods.OSVERSIONINFOEX();
                             osinfo3.dwOSVersionInfoSize = Marshal.SizeOf(typeof(NativeMethods.OSVERSIONINFOEX));
 
-                            switch ((int)os.Version.Minor)
+                            switch (os.Version.Minor)
                             {
                                 case 0:
                                     if (NativeMethods.GetVersionEx(ref osinfo3))
