@@ -254,8 +254,7 @@ namespace Obrotro.MetaInstaller.Server.Components
             parms.Append("-silent ");
             // Log lives under the system drive's Windows\Temp\StoreFront, e.g.
             // C:\Windows\Temp\StoreFront\Obrotro-DeliveryServicesSetupConsole-2020-01-05-9-07-03.txt.
-            string defaultLogDrive = DefaultLogDrive;
-            string logPath = defaultLogDrive + DefaultLogFilePath;
+            string logPath = DefaultLogDrive + DefaultLogFilePath;
             string logFile = DefaultLogFilePrefix + DateTime.Now.ToString("yyyy-MM-dd-H-mm-ss", CultureInfo.InvariantCulture) + ".txt";
             string storefrontLogFile = Path.Combine(logPath, logFile);
 
@@ -288,8 +287,7 @@ namespace Obrotro.MetaInstaller.Server.Components
                     HdxAnalytics.Session.Controller.ClosePkgEvent(hdxAnalyticsEvent, ex.GetHashCode(), "exchash:" + ex.Message, false);
                 }
 
-                string componentFailureReason = Properties.Resources.StorefrontFailureDefaultMessage;
-                cie.ComponentFailureReason = componentFailureReason;
+                cie.ComponentFailureReason = Properties.Resources.StorefrontFailureDefaultMessage;
                 cie.ComponentFailureArticleLink = DefaultTroubleshootingArticle;
                 cie.ComponentLog = storefrontLogFile;
 
@@ -346,8 +344,7 @@ namespace Obrotro.MetaInstaller.Server.Components
                 parms.Append("\"");
             }
 
-            string defaultLogDrive = DefaultLogDrive;
-            string logPath = defaultLogDrive + DefaultLogFilePath;
+            string logPath = DefaultLogDrive + DefaultLogFilePath;
             string logFile = DefaultLogFilePrefix + DateTime.Now.ToString("yyyy-MM-dd-H-mm-ss", CultureInfo.InvariantCulture) + ".txt";
             string storefrontLogFile = Path.Combine(logPath, logFile);
 
@@ -378,8 +375,7 @@ namespace Obrotro.MetaInstaller.Server.Components
                     HdxAnalytics.Session.Controller.ClosePkgEvent(hdxAnalyticsEvent, ex.GetHashCode(), "exchash:" + ex.Message, false);
                 }
 
-                string componentFailureReason = Properties.Resources.StorefrontFailureDefaultMessage;
-                cie.ComponentFailureReason = componentFailureReason;
+                cie.ComponentFailureReason = Properties.Resources.StorefrontFailureDefaultMessage;
                 cie.ComponentFailureArticleLink = DefaultTroubleshootingArticle;
                 cie.ComponentLog = storefrontLogFile;
 

@@ -70,7 +70,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
             {
                 // Packages removed as part of installing this one, keyed by upgrade code; the
                 // first entry reuses IcaTsUpgradeCode.
-                var removeDuringInstallUpgradeCodes = new Dictionary<string, string>()
+                return new Dictionary<string, string>()
                 {
                     {IcaTsUpgradeCode,"IcaTs.msi" },
                     {"{83155C33-D41D-449A-A720-689A0CA55746}","ObrotroPDFPrinter.msi" },
@@ -79,8 +79,6 @@ namespace Obrotro.MetaInstaller.Vda.Components
                     {"{9F62F192-E0FB-4615-A686-BD79D40E8970}","personalvDisk_x64.msi" },
                     {"{8B2A71EC-26E8-4479-9FD6-981977A00531}","DiscButtonInstaller_x64.msi" }
                 };
-
-                return removeDuringInstallUpgradeCodes;
             }
         }
 
