@@ -541,10 +541,10 @@ namespace Obrotro.MetaInstaller
             {
                 try
                 {
-                    var manager = InstallationEnvironment.Manager.GetComponent<MetaInstallerComponent>();
+                    var metaInstallerComponent = InstallationEnvironment.Manager.GetComponent<MetaInstallerComponent>();
                     using (
                         RegistryKey regKey = Registry.LocalMachine.OpenSubKey(
-                            manager.ArpRegistryKeyPath,
+                            metaInstallerComponent.ArpRegistryKeyPath,
                             RegistryKeyPermissionCheck.ReadSubTree))
                     {
                         // The values must be stored as DWords for these casts to work; a missing
@@ -576,8 +576,8 @@ namespace Obrotro.MetaInstaller
             var metaInstallerVersion = new Version();
             try
             {
-                var manager = InstallationEnvironment.Manager.GetComponent<MetaInstallerComponent>();
-                using (var regKey = Registry.LocalMachine.OpenSubKey(manager.ArpRegistryKeyPath, false))
+                var metaInstallerComponent = InstallationEnvironment.Manager.GetComponent<MetaInstallerComponent>();
+                using (var regKey = Registry.LocalMachine.OpenSubKey(metaInstallerComponent.ArpRegistryKeyPath, false))
                 {
                     if (regKey != null)
                     {
@@ -683,14 +683,14 @@ namespace Obrotro.MetaInstaller
                 {
                     regProductsKey.SetValue("DisplayIcon", destFile, RegistryValueKind.String);
                     regProductsKey.SetValue("DisplayName", Manager.ProductName.MetaInstallerArpName, RegistryValueKind.String);
-                    var ProductVersion = GetMediaVersion(true);
+                    var mediaVersion = GetMediaVersion(true);
                     // The major and minor strings are written as DWords below; SetValue converts
                     // them, so they must stay plain digits, which is why culture-specific
                     // formatting must not add separators.
-                    string major = ProductVersion.Major.ToString(CultureInfo.CurrentCulture);
-                    string minor = ProductVersion.Minor.ToString(CultureInfo.CurrentCulture);
-                    string build = ProductVersion.Build.ToString(CultureInfo.CurrentCulture);
-                    string revision = ProductVersion.Revision.ToString(CultureInfo.CurrentCulture);
+                    string major = mediaVersion.Major.ToString(CultureInfo.CurrentCulture);
+                    string minor = mediaVersion.Minor.ToString(CultureInfo.CurrentCulture);
+                    string build = mediaVersion.Build.ToString(CultureInfo.CurrentCulture);
+                    string revision = mediaVersion.Revision.ToString(CultureInfo.CurrentCulture);
                     regProductsKey.SetValue("DisplayVersion", major + "." + minor + "." + build + "." + revision, RegistryValueKind.String);
                     regProductsKey.SetValue("VersionMajor", major, RegistryValueKind.DWord);
                     regProductsKey.SetValue("VersionMinor", minor, RegistryValueKind.DWord);

@@ -161,18 +161,18 @@ namespace Obrotro.MetaInstaller
             // Index must start at 0 and increase by one on each call. NoMoreItems ends the
             // enumeration quietly and returns null, which callers use as the end of their while
             // loops. Other errors also return null, but are logged.
-            uint temp = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, index, productBuffer);
-            if (temp == (uint)ErrorCode.Success)
+            uint result = NativeMethods.MsiEnumRelatedProducts(upgradeCode, 0, index, productBuffer);
+            if (result == (uint)ErrorCode.Success)
                 return productBuffer.ToString();
             try
             {
-                ErrorCode errorCode = (ErrorCode)temp;
+                ErrorCode errorCode = (ErrorCode)result;
                 if (errorCode != ErrorCode.NoMoreItems)
-                    Log.TraceErr("Error whilst enumerating products. Error code: {0} ({1})", errorCode, temp);
+                    Log.TraceErr("Error whilst enumerating products. Error code: {0} ({1})", errorCode, result);
             }
             catch (Exception)
             {
-                Log.TraceErr("Error whilst enumerating products. Error code: {0}", temp);
+                Log.TraceErr("Error whilst enumerating products. Error code: {0}", result);
             }
 
             return null;

@@ -37,13 +37,13 @@ namespace Obrotro.MetaInstaller
 
             // Disposing at the end of the block releases the native dialog even when an early
             // return is taken.
-            using (CommonOpenFileDialog password = folderBrowserDialog)
+            using (CommonOpenFileDialog dialog = folderBrowserDialog)
             {
                 // Initial directory should be set before dialog is shown,
                 // If not, dialog would not remember the last folder when dialog is re-opened from the same application.
                 if (string.IsNullOrEmpty(SelectedPath))
                 {
-                    password.InitialDirectoryShellContainer = Microsoft.WindowsAPICodePack.Shell.KnownFolders.DocumentsLibrary as Microsoft.WindowsAPICodePack.Shell.ShellContainer;
+                    dialog.InitialDirectoryShellContainer = Microsoft.WindowsAPICodePack.Shell.KnownFolders.DocumentsLibrary as Microsoft.WindowsAPICodePack.Shell.ShellContainer;
                 }
                 else
                 {
@@ -51,16 +51,16 @@ namespace Obrotro.MetaInstaller
                     {
                         // A saved path that no longer exists falls back to Program Files rather
                         // than to the Documents library.
-                        password.InitialDirectory = SelectedPath;
+                        dialog.InitialDirectory = SelectedPath;
                     }
                     else
                     {
-                        password.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                        dialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                     }
                 }
 
                 // "Use folder" must be returned from dialog
-                CommonFileDialogResult resultFolder = password.ShowDialog();
+                CommonFileDialogResult resultFolder = dialog.ShowDialog();
 
                 // A cancel is returned unchanged, and SelectedPath keeps its previous value.
                 if (resultFolder != CommonFileDialogResult.Ok)
@@ -73,7 +73,7 @@ namespace Obrotro.MetaInstaller
                     // Note that CommonOpenFileDialog.FileName will return paths other than folder.
                     // For example, Desktop.
                     // Parsing Name from ShellObject recoganizes folder and stores it.
-                    using (var selectedFolder = password.FileAsShellObject as Microsoft.WindowsAPICodePack.Shell.ShellContainer)
+                    using (var selectedFolder = dialog.FileAsShellObject as Microsoft.WindowsAPICodePack.Shell.ShellContainer)
                     {
                         // If the selection is not a shell container, the cast gives null and
                         // reading ParsingName throws, which the catch below reports as Cancel.

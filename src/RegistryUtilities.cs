@@ -356,28 +356,28 @@ namespace Obrotro.MetaInstaller
                 {
                     // A null return means the value is absent. The default argument makes that
                     // explicit, so no exception is raised for a missing name.
-                    Object regValueName = key.GetValue(regValue, null);
+                    Object storedValue = key.GetValue(regValue, null);
 
-                    if (regValueName == null)
+                    if (storedValue == null)
                     {
                         return false; //cancel out and return false
                     }
 
                     // Only REG_DWORD (int) and REG_SZ (string) are compared. Any other stored
                     // kind, such as long, binary or multi-string, falls through to false.
-                    Type valueType = regValueName.GetType(); //get the type of the stored value.
+                    Type valueType = storedValue.GetType(); //get the type of the stored value.
 
                     if (valueType == typeof(int))
                     {
                         // value must be boxed as an int. Another numeric type, or null, throws
                         // InvalidCastException, which is rethrown.
-                        return ((int)regValueName == (int)value);
+                        return ((int)storedValue == (int)value);
                     }
                     else if (valueType == typeof(String))
                     {
                         // Strings match case-insensitively with ordinal rules, so "ABC" equals
                         // "abc".
-                        return (((String)regValueName).Equals((String)value,
+                        return (((String)storedValue).Equals((String)value,
                             StringComparison.OrdinalIgnoreCase));
                     }
                 }
@@ -489,14 +489,14 @@ namespace Obrotro.MetaInstaller
                     // The as-cast gives null if the component is missing or of another type. The
                     // dereference on the next line then throws, and the catch below logs it.
                     var item = InstallationEnvironment.Manager.GetComponent(typeof(MetaInstallerComponent)) as MetaInstallerComponent;
-                    string temp = item.ProductRegistryKeyPath;
+                    string productKeyPath = item.ProductRegistryKeyPath;
 
-                    Log.TraceMsg("Found registry key to delete for component group {0}", temp);
-                    if (RegistryUtilities.CheckRegKeyExists(temp))
+                    Log.TraceMsg("Found registry key to delete for component group {0}", productKeyPath);
+                    if (RegistryUtilities.CheckRegKeyExists(productKeyPath))
                     {
                         // Deletes the whole subtree, including every child key under the product
                         // path.
-                        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(temp);
+                        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(productKeyPath);
                         Log.TraceMsg("Successfully deleted key");
                     }
 
