@@ -276,16 +276,16 @@ namespace Obrotro.MetaInstaller
                         {
                             // Stays -1 for Unknown, which the getter maps back to Unknown on the
                             // next run.
-                            int dummy = -1;
+                            int brandingValue = -1;
                             switch (_applicationType)
                             {
-                                case MetainstallerApplicationType.XenDesktop: dummy = 0; break;
-                                case MetainstallerApplicationType.XenApp: dummy = 1; break;
-                                case MetainstallerApplicationType.XenDesktopCloud: dummy = 2; break;
+                                case MetainstallerApplicationType.XenDesktop: brandingValue = 0; break;
+                                case MetainstallerApplicationType.XenApp: brandingValue = 1; break;
+                                case MetainstallerApplicationType.XenDesktopCloud: brandingValue = 2; break;
                                 default: break;
                             }
 
-                            regKey.SetValue(BrandingRegistryKey, dummy, RegistryValueKind.DWord);
+                            regKey.SetValue(BrandingRegistryKey, brandingValue, RegistryValueKind.DWord);
                         }
                     }
                 }
@@ -758,7 +758,7 @@ namespace Obrotro.MetaInstaller
                     handle = NativeMethods.FindWindow(null, "*** Obrotro ***");
                     if (handle != IntPtr.Zero)
                     {
-                        NativeMethods.ShowWindow(handle, (int)0);
+                        NativeMethods.ShowWindow(handle, 0);
                         break;
                     }
                     else

@@ -608,13 +608,13 @@ namespace Obrotro.MetaInstaller
                         {
                             Log.TraceMsg("Add the initial install entry for the version repository...Success");
                             VersionRepositoryManage.UpdateHistoryEntry(productVersionKeyName,
-                                (string)"Initial Install", HistoryEntryResults.Success);
+                                "Initial Install", HistoryEntryResults.Success);
                         }
                         else
                         {
                             Log.TraceMsg("Add the initial install entry for the version repository...Failed");
                             VersionRepositoryManage.UpdateHistoryEntry(productVersionKeyName,
-                                (string)"Initial Install", HistoryEntryResults.Failure);
+                                "Initial Install", HistoryEntryResults.Failure);
                         }
                     }
                     else
@@ -623,13 +623,13 @@ namespace Obrotro.MetaInstaller
                         {
                             Log.TraceMsg("Add the Upgrade entry for the version repository...Success");
                             VersionRepositoryManage.UpdateHistoryEntry(productVersionKeyName,
-                                (string)"Upgrade", HistoryEntryResults.Success);
+                                "Upgrade", HistoryEntryResults.Success);
                         }
                         else
                         {
                             Log.TraceMsg("Add the Upgrade entry for the version repository...Failed");
                             VersionRepositoryManage.UpdateHistoryEntry(productVersionKeyName,
-                                (string)"Upgrade", HistoryEntryResults.Failure);
+                                "Upgrade", HistoryEntryResults.Failure);
                         }
                     }
                 }

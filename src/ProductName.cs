@@ -199,7 +199,6 @@ namespace Obrotro.MetaInstaller
         {
             get
             {
-                ReleaseInfo release = ReleaseInfo.CurrentRelease;
                 // Each label appears only when set; a CU or EAR of zero or less adds nothing, and
                 // LTSR comes before CU, which comes before EAR.
                 return Invariant($"{(ReleaseInfo.CurrentRelease.IsLTSR ? " LTSR" : "")}{(ReleaseInfo.CurrentRelease.CU > 0 ? $" CU{ReleaseInfo.CurrentRelease.CU}" : "")}{(ReleaseInfo.CurrentRelease.EAR > 0 ? $" EAR{ReleaseInfo.CurrentRelease.EAR}" : "")}");

@@ -45,13 +45,13 @@ namespace Obrotro.MetaInstaller
             /// Fixed buffer of MAX_APP_NAME characters plus one for the terminating null, 256 in
             /// all.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255 + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_APP_NAME + 1)]
             internal string ApplicationName;
             /// <summary>
             /// Fixed buffer of MAX_SVC_SHORT_NAME characters plus one for the terminating null, 64
             /// in all.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 63 + 1)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_SVC_SHORT_NAME + 1)]
             internal string ServiceShortName;
             internal RmAppType ApplicationType;
             internal uint AppStatus;

@@ -336,8 +336,7 @@ namespace Obrotro.MetaInstaller
             {
                 // Like IsHdxMsiUpgrade, this mirrors a DWORD of 1 under the product key. A missing
                 // value reads as false.
-                var registryValue = RegistryUtilities.CheckRegValue(IsServerVdiRegistryPath, "ServerVDI", 1);
-                return registryValue;
+                return RegistryUtilities.CheckRegValue(IsServerVdiRegistryPath, "ServerVDI", 1);
             }
             set
             {
@@ -647,10 +646,9 @@ namespace Obrotro.MetaInstaller
 
                 if (targetDirectory == null)
                 {
-                    MetaInstallerException ex = new MetaInstallerException(
+                    throw new MetaInstallerException(
                                                        String.Format(CultureInfo.CurrentCulture,
                                                        Resources.PathNotFound, filePath), "SourcePathNotFound");
-                    throw ex;
                 }
                 if (!Directory.Exists(targetDirectory))
                 {
