@@ -99,14 +99,11 @@ namespace Obrotro.MetaInstaller.Prerequisites
                 if (dotnetPath != null)
                 {
                     Log.TraceMsg("Check dot net directory");
-                    // Any 8.x runtime folder at or above 8.0.14 counts. A
+                    // Any runtime folder of major version 8 at or above 8.0.14 counts. A
                     // folder name that does not parse as a Version throws, and that is caught
                     // below, leaving false.
-                    isDotNetHosting8Installed = (new DirectoryInfo(dotnetPath)).GetDirectories().Any(x =>
-                    {
-                        var folderVersion = new Version(x.Name);
-                        return folderVersion.Major == 8 && folderVersion >= new Version(DotNetHosting8Version);
-                    });
+                    var minimumVersion = new Version(DotNetHosting8Version);
+                    isDotNetHosting8Installed = (new DirectoryInfo(dotnetPath)).GetDirectories().Select(x => new Version(x.Name)).Any(x => x.Major == minimumVersion.Major && x >= minimumVersion);
                 }
             }
             catch (Exception ex)
