@@ -361,7 +361,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
             // Check if it's installed
             uint productIndex = 0;
-            // Removal runs only when the enumeration returns a non-null result; the count is
+            // Removal runs only when the enumeration returns a non-null result; the index is
             // passed in as 0 and is not read afterwards.
             if (Msi.EnumRelatedProducts(upgradeCode, productIndex) != null)
             {
