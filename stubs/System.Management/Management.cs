@@ -23,8 +23,9 @@ namespace System.Management
 
         public ManagementScope(string path)
         {
-            string[] parts = path.Replace('/', '\\').Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            bool named = path.Replace('/', '\\').StartsWith(@"\\", StringComparison.Ordinal);
+            string windowsPath = path.Replace('/', '\\');
+            string[] parts = windowsPath.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            bool named = windowsPath.StartsWith(@"\\", StringComparison.Ordinal);
             machine = named ? parts[0] : ".";
             name = string.Join("\\", named ? parts.Skip(1) : parts);
         }
