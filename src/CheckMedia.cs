@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
+using Obrotro.Console.CommonControls;
 using Obrotro.MetaInstaller.Properties;
 using Microsoft.WindowsAPICodePack.Dialogs;
 
@@ -132,9 +133,9 @@ namespace Obrotro.MetaInstaller
                 // If we're not on the UI thread, we need to marshal back to it.  The StdDialogs class is marked
                 // with [ThreadAffinity], which requires all calls to be originating from the same thread.  This was
                 // preventing us from properly detecting locations for applications that bundle MetaInstallerCore.dll.
-                var dispatcher = Dispatcher.CurrentDispatcher;
-                // Dispatcher.CurrentDispatcher belongs to the calling thread, so CheckAccess is
-                // true here and the direct call is made.
+                // The UI thread's dispatcher, registered when the wizard starts; without one (a
+                // quiet run) the calling thread's own, so the call is made directly.
+                var dispatcher = CommonControlsInitialization.UIDispatcher ?? Dispatcher.CurrentDispatcher;
                 if (dispatcher.CheckAccess())
                     OleSafeThread(mediaType);
                 else
