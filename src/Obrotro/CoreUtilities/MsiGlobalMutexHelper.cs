@@ -53,9 +53,16 @@ namespace Obrotro.CoreUtilities
 
                     bool createdNew;
                     // initiallyOwned is true, but ownership is granted only when createdNew comes
-                    // back true. If the name already exists, the call opens the existing mutex
-                    // without owning it, and createdNew is not checked before success is logged.
+                    // back true. If another process made the name after the precheck, the call
+                    // opens that mutex without owning it: the handle is closed and the lock fails
+                    // as a held mutex does.
                     mutex = new Mutex(true, MsiGlobalMutexHelper.MSIExecuteMutexName, out createdNew, mSec);
+                    if (!createdNew)
+                    {
+                        mutex.Close();
+                        mutex = null;
+                        throw new InvalidOperationException("Global mutex was created by another process after the precheck.");
+                    }
 
                     Log.TraceMsg("Succeed to lock global mutex.");
                     return true;
