@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Obrotro.CoreUtilities;
 using Microsoft.Win32;
 using Xunit;
 
@@ -54,6 +56,17 @@ namespace Obrotro.MetaInstaller.Tests
             IEnumerable<Version> versions = CoreUtilities.ParseComponentVersionsFromDirectory("ASP.NET Core", runtime);
 
             Assert.Equal(new[] { new Version(6, 0, 25), new Version(8, 0, 14) }, versions.OrderBy(version => version));
+        }
+
+        [Fact]
+        public void InstallerMutexFoundFreeIsNoLongerSeenOnceItsOwnerClosesIt()
+        {
+            using (new Mutex(false, @"Global\_MSIExecute"))
+            {
+                Assert.True(MsiGlobalMutexHelper.IsFree(1));
+            }
+
+            Assert.False(MsiGlobalMutexHelper.IsLocked);
         }
     }
 }

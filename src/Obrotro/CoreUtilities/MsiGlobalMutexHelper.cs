@@ -288,10 +288,11 @@ namespace Obrotro.CoreUtilities
                 if ((TmpMutex != null) && TmpIsFree)
                 {
                     // Gives back the ownership taken by a successful WaitOne. On the paths where
-                    // the mutex never opened, TmpMutex is null and nothing is released. The handle
-                    // itself is never disposed here.
+                    // the mutex never opened, TmpMutex is null and nothing is released.
                     TmpMutex.ReleaseMutex();
                 }
+                // The handle is closed, so it keeps the name alive no longer.
+                TmpMutex?.Dispose();
             }
 
             return TmpIsFree;
