@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -132,6 +133,29 @@ namespace Obrotro.MetaInstaller.Tests
 
             Assert.Equal((int)InstallResult.Success, run.ExitCode);
             Assert.DoesNotContain(windows.InstalledProducts(), p => p.StartsWith("Obrotro ", System.StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void RemovalOfTheWorkspaceAppEndsWhileAnotherInstallersMsiexecRuns()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            string setup = Program(windows.MakeMedia());
+            Assert.Equal(0, windows.Setup(setup, Args("/components", "VDA,PLUGINS")).ExitCode);
+            string msiexec = Path.Combine(windows.Root, "msiexec");
+            File.Copy("/bin/sleep", msiexec);
+
+            using (Process other = Process.Start(msiexec, "3600"))
+            {
+                try
+                {
+                    Assert.Equal((int)InstallResult.Success, windows.Setup(setup, "/removeallwithcwa", "/quiet", "/disableoscheck").ExitCode);
+                    Assert.DoesNotContain("Obrotro Workspace App", windows.InstalledProducts());
+                }
+                finally
+                {
+                    other.Kill();
+                }
+            }
         }
 
         [Fact]

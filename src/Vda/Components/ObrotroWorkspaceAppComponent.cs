@@ -422,14 +422,16 @@ namespace Obrotro.MetaInstaller.Vda.Components
                 exitCode = CoreUtilities.RunProcessSync(exe, args, true, null, ProcessWindowStyle.Normal, true);
 
                 // The setup may return while MSI work it started is still running; this waits, in
-                // 3-second steps with no upper limit, until no process named like msiexec remains.
+                // 3-second steps for at most a minute (an msiexec of another installation, or the
+                // installer service, may go on running), until no process named like msiexec remains.
+                int msiexecChecks = 0;
                 do
                 {
                     // Because of the do-while loop, the wait always lasts at least one 3-second
                     // interval, even when no msiexec process is running.
                     Thread.Sleep(3000);
                 }
-                while (Process.GetProcesses().Any(proc => proc.ProcessName.ToUpper(CultureInfo.InvariantCulture).Contains("MSIEXEC")));
+                while (++msiexecChecks < 20 && Process.GetProcesses().Any(proc => proc.ProcessName.ToUpper(CultureInfo.InvariantCulture).Contains("MSIEXEC")));
             }
             catch (Exception e)
             {
