@@ -172,6 +172,19 @@ namespace Obrotro.MetaInstaller.Tests
         }
 
         [Fact]
+        public void RegistrationToolThatCannotBeCopiedAgainIsNotTakenAsInstalled()
+        {
+            WindowsStandIn windows = new WindowsStandIn("win11");
+            // Installed before, so the VDA group takes the tool in; this media does not carry it.
+            Directory.CreateDirectory(Path.Combine(windows.State, "C", "Program Files", "Obrotro", "Web Socket Vda Registration Tool"));
+
+            ProcessResult run = windows.Setup(Program(windows.MakeMedia()), Args("/components", "VDA"));
+
+            Assert.NotEqual((int)InstallResult.Success, run.ExitCode);
+            Assert.Contains("Cannot configure a component because it is not installed", windows.SetupLog);
+        }
+
+        [Fact]
         public void StartWhileAnotherInstallationHoldsTheInstallerMutexFailsBeforeInstallingAnything()
         {
             WindowsStandIn windows = new WindowsStandIn("win11");

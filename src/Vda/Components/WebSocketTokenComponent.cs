@@ -36,8 +36,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
         }
 
         /// <summary>
-        /// In-memory flag, true only after Install has run in this process. AVersionIsInstalled
-        /// instead checks the folder on disk.
+        /// In-memory flag, true only after Install has copied the tool in this process.
+        /// AVersionIsInstalled instead checks the folder on disk.
         /// </summary>
         public override bool AlreadyInstalled => _webSocketVdaEnrollmentToolInstalled;
 
@@ -45,7 +45,7 @@ namespace Obrotro.MetaInstaller.Vda.Components
 
         /// <summary>
         /// The old folder is deleted first so no stale files remain. Delete and copy failures are
-        /// only logged, and the component is still marked installed even if the copy failed.
+        /// only logged; the component is marked installed only once the copy succeeded.
         /// </summary>
         public override void Install(InstallationContext context)
         {
@@ -65,13 +65,12 @@ namespace Obrotro.MetaInstaller.Vda.Components
             try
             {
                 CoreUtilities.CopyDirectory(sourceDir, WebSocketVdaEnrollmentToolDestFolder);
+                _webSocketVdaEnrollmentToolInstalled = true;
             }
             catch (Exception ex)
             {
                 Log.TraceErr(string.Format(CultureInfo.CurrentCulture, Resources.CopyError, ex.Message, WebSocketVdaEnrollmentToolMediaPath, WebSocketVdaEnrollmentToolDestFolder));
             }
-
-            _webSocketVdaEnrollmentToolInstalled = true;
         }
 
         /// <summary>

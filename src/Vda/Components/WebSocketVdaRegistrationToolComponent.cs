@@ -35,8 +35,8 @@ namespace Obrotro.MetaInstaller.Vda.Components
         public override bool AVersionIsInstalled => Directory.Exists(WebSocketVdaRegistrationToolDestFolder);
 
         /// <summary>
-        /// The old folder is deleted first. Delete and copy errors are only logged, and the flag is
-        /// set even if the copy failed.
+        /// The old folder is deleted first. Delete and copy errors are only logged; the flag is set
+        /// only once the copy succeeded.
         /// </summary>
         public override void Install(InstallationContext context)
         {
@@ -56,13 +56,12 @@ namespace Obrotro.MetaInstaller.Vda.Components
             try
             {
                 CoreUtilities.CopyDirectory(sourceDir, WebSocketVdaRegistrationToolDestFolder);
+                _webSocketVdaRegistrationToolInstalled = true;
             }
             catch (Exception ex)
             {
                 Log.TraceErr(string.Format(CultureInfo.CurrentCulture, Properties.Resources.CopyError, ex.Message, WebSocketVdaRegistrationToolMediaPath, WebSocketVdaRegistrationToolDestFolder));
             }
-
-            _webSocketVdaRegistrationToolInstalled = true;
         }
 
         /// <summary>
